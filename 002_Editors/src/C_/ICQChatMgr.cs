@@ -173,9 +173,9 @@ namespace ICQChat_Manager
                 options.radioButton2.Checked = false;
                 options.checkBox11.Checked = false;
                 LogAdd("Информация", "Соединение разорвано.");
-                if (r != null)
+                if (DisconnectedEvent != null)
                 {
-                    r(this, null);
+                    DisconnectedEvent(this, null);
                 }
             }
         }

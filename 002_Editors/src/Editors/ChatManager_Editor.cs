@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
-using ICQLibrary.NET;
+using ICQLibrary_NET;
 using ICQChat_Manager;
 namespace ICQChat_Manager
 {

@@ -50,7 +50,7 @@ public class IconListBox : ListBox
             {
                 // Draw the image first, then the text
                 _myImageList.Draw(e.Graphics, r.Left + 5, r.Top + 5, item.ImageIndex);
-                e.Graphics.DrawString(item.Text, e.Font, new SolidBrush(SystemColors.WindowText), r.Left + sz.Width + 5, -15);
+                e.Graphics.DrawString(item.Text, e.Font, new SolidBrush(SystemColors.WindowText), r.Left + sz.Width + 5, r.Top + 5);
             }
             else
             {

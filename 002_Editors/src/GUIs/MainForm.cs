@@ -9,11 +9,11 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Xml.XPath;
 
-using ICQLibrary_NET.ICQ;
+using static ICQLibrary_NET.ICQ;
 
 using Interface;
 using Components;
-using API.ChatManager.Modules;
+using static API.ChatManager.Modules;
 
 using Users = API.ChatManager.Modules.Users;
 using Rooms = API.ChatManager.Modules.Rooms;
@@ -489,9 +489,9 @@ namespace ICQChat_Manager
 								#endregion
 								
 								#region # Передаем сообщение обработчикам #
-								if (ReceivedMessage != null)
+								if (ReceivedMessageEvent != null)
 								{
-									Delegate[] DelegateList = ReceivedMessage.GetInvocationList();
+									Delegate[] DelegateList = ReceivedMessageEvent.GetInvocationList();
 									foreach (Delegate number in DelegateList)
 									{
 										ReceivedMessageEventHandler handler = (ReceivedMessageEventHandler)number;
@@ -2657,194 +2657,194 @@ namespace ICQChat_Manager
 													}
 													#endregion
 
-													xstatus = ICQXStatus.Clear;
+													xstatus = ICQXStatus.none;
 													xstatusid = Convert.ToInt32(_parse.Groups["status_id"].Value);
 													xstatustext = (_parse.Groups["status_text"].Value.Length > 33 ? (_parse.Groups["status_text"].Value.Substring(0, 33)) : (_parse.Groups["status_text"].Value));
 													switch (xstatusid)
 													{
 														case 0:
 															{
-																xstatus = ICQXStatus.Clear;
+																xstatus = ICQXStatus.none;
 																break;
 															}
 														case 1:
 															{
-																xstatus = ICQXStatus.ListeningToMusic;
+																xstatus = ICQXStatus.angry;
 																break;
 															}
 														case 2:
 															{
-																xstatus = ICQXStatus.BBQ;
+																xstatus = ICQXStatus.taking_a_pill;
 																break;
 															}
 														case 3:
 															{
-																xstatus = ICQXStatus.Bath;
+																xstatus = ICQXStatus.sick;
 																break;
 															}
 														case 4:
 															{
-																xstatus = ICQXStatus.DrinkingBeer;
+																xstatus = ICQXStatus.sleeping;
 																break;
 															}
 														case 5:
 															{
-																xstatus = ICQXStatus.ChattingWithFriends;
+																xstatus = ICQXStatus.surebroak;
 																break;
 															}
 														case 6:
 															{
-																xstatus = ICQXStatus.Chilling;
+																xstatus = ICQXStatus.smoking;
 																break;
 															}
 														case 7:
 															{
-																xstatus = ICQXStatus.DrinkingCoffee;
+																xstatus = ICQXStatus.i_dr;
 																break;
 															}
 														case 8:
 															{
-																xstatus = ICQXStatus.Commuting;
+																xstatus = ICQXStatus.eating;
 																break;
 															}
 														case 9:
 															{
-																xstatus = ICQXStatus.Cooking;
+																xstatus = ICQXStatus.watching_tv;
 																break;
 															}
 														case 10:
 															{
-																xstatus = ICQXStatus.DrinkingCoke;
+																xstatus = ICQXStatus.meeting;
 																break;
 															}
 														case 11:
 															{
-																xstatus = ICQXStatus.Dancing;
+																xstatus = ICQXStatus.coffe;
 																break;
 															}
 														case 12:
 															{
-																xstatus = ICQXStatus.Doctor;
+																xstatus = ICQXStatus.listen_to_the_music;
 																break;
 															}
 														case 13:
 															{
-																xstatus = ICQXStatus.Dont_Bother_Me;
+																xstatus = ICQXStatus.business_lunch;
 																break;
 															}
 														case 14:
 															{
-																xstatus = ICQXStatus.Eating;
+																xstatus = ICQXStatus.shave;
 																break;
 															}
 														case 15:
 															{
-																xstatus = ICQXStatus.Eating_Icecream;
+																xstatus = ICQXStatus.shit;
 																break;
 															}
 														case 16:
 															{
-																xstatus = ICQXStatus.FightingIdea;
+																xstatus = ICQXStatus.having_fun;
 																break;
 															}
 														case 17:
 															{
-																xstatus = ICQXStatus.Evil;
+																xstatus = ICQXStatus.on_the_phone;
 																break;
 															}
 														case 18:
 															{
-																xstatus = ICQXStatus.HavingFun;
+																xstatus = ICQXStatus.gaming;
 																break;
 															}
 														case 19:
 															{
-																xstatus = ICQXStatus.Insert1stStint;
+																xstatus = ICQXStatus.studying;
 																break;
 															}
 														case 20:
 															{
-																xstatus = ICQXStatus.Insert2ndStint;
+																xstatus = ICQXStatus.shopping;
 																break;
 															}
 														case 21:
 															{
-																xstatus = ICQXStatus.Insert3rdStint;
+																xstatus = ICQXStatus.feeling_good;
 																break;
 															}
 														case 22:
 															{
-																xstatus = ICQXStatus.Killer;
+																xstatus = ICQXStatus.feeling_sad;
 																break;
 															}
 														case 23:
 															{
-																xstatus = ICQXStatus.LineBusy;
+																xstatus = ICQXStatus.beerrr;
 																break;
 															}
 														case 24:
 															{
-																xstatus = ICQXStatus.Love;
+																xstatus = ICQXStatus.thinking;
 																break;
 															}
 														case 25:
 															{
-																xstatus = ICQXStatus.Press_4;
+																xstatus = ICQXStatus.fishing;
 																break;
 															}
 														case 26:
 															{
-																xstatus = ICQXStatus.MeAndMyGirl;
+																xstatus = ICQXStatus.typing;
 																break;
 															}
 														case 27:
 															{
-																xstatus = ICQXStatus.MeIllChat;
+																xstatus = ICQXStatus.cooking;
 																break;
 															}
 														case 28:
 															{
-																xstatus = ICQXStatus.ProlyDrinkingBeer;
+																xstatus = ICQXStatus.beer;
 																break;
 															}
 														case 29:
 															{
-																xstatus = ICQXStatus.ProlyDrinkingCoffee;
+																xstatus = ICQXStatus.writing;
 																break;
 															}
 														case 30:
 															{
-																xstatus = ICQXStatus.ProlyDrinkingCoke;
+																xstatus = ICQXStatus.flirting;
 																break;
 															}
 														case 31:
 															{
-																xstatus = ICQXStatus.Relaxing;
+																xstatus = ICQXStatus.smiling;
 																break;
 															}
 														case 32:
 															{
-																xstatus = ICQXStatus.Shower;
+																xstatus = ICQXStatus.rofl;
 																break;
 															}
 														case 33:
 															{
-																xstatus = ICQXStatus.Sleeping;
+																xstatus = ICQXStatus.love;
 																break;
 															}
 														case 34:
 															{
-																xstatus = ICQXStatus.Smoking;
+																xstatus = ICQXStatus.sex;
 																break;
 															}
 														case 35:
 															{
-																xstatus = ICQXStatus.Studying;
+																xstatus = ICQXStatus.question;
 																break;
 															}
 														default:
 															{
-																xstatus = ICQXStatus.Clear;
+																xstatus = ICQXStatus.none;
 																break;
 															}
 													}
@@ -2862,194 +2862,194 @@ namespace ICQChat_Manager
 													}
 													#endregion
 
-													xstatus = ICQXStatus.Clear;
+													xstatus = ICQXStatus.none;
 													xstatusid = Convert.ToInt32(_text);
 													xstatustext = "";
 													switch (xstatusid)
 													{
 														case 0:
 															{
-																xstatus = ICQXStatus.Clear;
+																xstatus = ICQXStatus.none;
 																break;
 															}
 														case 1:
 															{
-																xstatus = ICQXStatus.ListeningToMusic;
+																xstatus = ICQXStatus.angry;
 																break;
 															}
 														case 2:
 															{
-																xstatus = ICQXStatus.BBQ;
+																xstatus = ICQXStatus.taking_a_pill;
 																break;
 															}
 														case 3:
 															{
-																xstatus = ICQXStatus.Bath;
+																xstatus = ICQXStatus.sick;
 																break;
 															}
 														case 4:
 															{
-																xstatus = ICQXStatus.DrinkingBeer;
+																xstatus = ICQXStatus.sleeping;
 																break;
 															}
 														case 5:
 															{
-																xstatus = ICQXStatus.ChattingWithFriends;
+																xstatus = ICQXStatus.surebroak;
 																break;
 															}
 														case 6:
 															{
-																xstatus = ICQXStatus.Chilling;
+																xstatus = ICQXStatus.smoking;
 																break;
 															}
 														case 7:
 															{
-																xstatus = ICQXStatus.DrinkingCoffee;
+																xstatus = ICQXStatus.i_dr;
 																break;
 															}
 														case 8:
 															{
-																xstatus = ICQXStatus.Commuting;
+																xstatus = ICQXStatus.eating;
 																break;
 															}
 														case 9:
 															{
-																xstatus = ICQXStatus.Cooking;
+																xstatus = ICQXStatus.watching_tv;
 																break;
 															}
 														case 10:
 															{
-																xstatus = ICQXStatus.DrinkingCoke;
+																xstatus = ICQXStatus.meeting;
 																break;
 															}
 														case 11:
 															{
-																xstatus = ICQXStatus.Dancing;
+																xstatus = ICQXStatus.coffe;
 																break;
 															}
 														case 12:
 															{
-																xstatus = ICQXStatus.Doctor;
+																xstatus = ICQXStatus.listen_to_the_music;
 																break;
 															}
 														case 13:
 															{
-																xstatus = ICQXStatus.Dont_Bother_Me;
+																xstatus = ICQXStatus.business_lunch;
 																break;
 															}
 														case 14:
 															{
-																xstatus = ICQXStatus.Eating;
+																xstatus = ICQXStatus.shave;
 																break;
 															}
 														case 15:
 															{
-																xstatus = ICQXStatus.Eating_Icecream;
+																xstatus = ICQXStatus.shit;
 																break;
 															}
 														case 16:
 															{
-																xstatus = ICQXStatus.FightingIdea;
+																xstatus = ICQXStatus.having_fun;
 																break;
 															}
 														case 17:
 															{
-																xstatus = ICQXStatus.Evil;
+																xstatus = ICQXStatus.on_the_phone;
 																break;
 															}
 														case 18:
 															{
-																xstatus = ICQXStatus.HavingFun;
+																xstatus = ICQXStatus.gaming;
 																break;
 															}
 														case 19:
 															{
-																xstatus = ICQXStatus.Insert1stStint;
+																xstatus = ICQXStatus.studying;
 																break;
 															}
 														case 20:
 															{
-																xstatus = ICQXStatus.Insert2ndStint;
+																xstatus = ICQXStatus.shopping;
 																break;
 															}
 														case 21:
 															{
-																xstatus = ICQXStatus.Insert3rdStint;
+																xstatus = ICQXStatus.feeling_good;
 																break;
 															}
 														case 22:
 															{
-																xstatus = ICQXStatus.Killer;
+																xstatus = ICQXStatus.feeling_sad;
 																break;
 															}
 														case 23:
 															{
-																xstatus = ICQXStatus.LineBusy;
+																xstatus = ICQXStatus.beerrr;
 																break;
 															}
 														case 24:
 															{
-																xstatus = ICQXStatus.Love;
+																xstatus = ICQXStatus.thinking;
 																break;
 															}
 														case 25:
 															{
-																xstatus = ICQXStatus.Press_4;
+																xstatus = ICQXStatus.fishing;
 																break;
 															}
 														case 26:
 															{
-																xstatus = ICQXStatus.MeAndMyGirl;
+																xstatus = ICQXStatus.typing;
 																break;
 															}
 														case 27:
 															{
-																xstatus = ICQXStatus.MeIllChat;
+																xstatus = ICQXStatus.cooking;
 																break;
 															}
 														case 28:
 															{
-																xstatus = ICQXStatus.ProlyDrinkingBeer;
+																xstatus = ICQXStatus.beer;
 																break;
 															}
 														case 29:
 															{
-																xstatus = ICQXStatus.ProlyDrinkingCoffee;
+																xstatus = ICQXStatus.writing;
 																break;
 															}
 														case 30:
 															{
-																xstatus = ICQXStatus.ProlyDrinkingCoke;
+																xstatus = ICQXStatus.flirting;
 																break;
 															}
 														case 31:
 															{
-																xstatus = ICQXStatus.Relaxing;
+																xstatus = ICQXStatus.smiling;
 																break;
 															}
 														case 32:
 															{
-																xstatus = ICQXStatus.Shower;
+																xstatus = ICQXStatus.rofl;
 																break;
 															}
 														case 33:
 															{
-																xstatus = ICQXStatus.Sleeping;
+																xstatus = ICQXStatus.love;
 																break;
 															}
 														case 34:
 															{
-																xstatus = ICQXStatus.Smoking;
+																xstatus = ICQXStatus.sex;
 																break;
 															}
 														case 35:
 															{
-																xstatus = ICQXStatus.Studying;
+																xstatus = ICQXStatus.question;
 																break;
 															}
 														default:
 															{
-																xstatus = ICQXStatus.Clear;
+																xstatus = ICQXStatus.none;
 																break;
 															}
 													}

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Xml.XPath;
 using ICQLibrary_NET;
-using API.ChatManager.Modules;
+using static API.ChatManager.Modules;
 using Components;
 
 namespace ICQChat_Manager {
@@ -82,7 +82,7 @@ namespace ICQChat_Manager {
 
                 foreach (KeyValuePair<long, LDictionary<string, string>> Value in Online) {
                     Dictionary<Users.Get.TypeInfo, string> data = Users.Get.Operation(Users.Get.TypeId.Uin, Value.Key);
-                    if (Convert.ToInt64(Value.Value["time"]) < 120 || (groups[data[Users.Get.TypeInfo.GroupId]][0] != "1")) {
+                    if (Convert.ToInt64(Value.Value["time"]) < 120 || (groups[data[Users.Get.TypeInfo.Group]][0] != "1")) {
                         Value.Value["time"] = Convert.ToString(Convert.ToInt64(Value.Value["time"]) + 1);
                     }
                     if (Value.Value["room"] == "") {
@@ -99,12 +99,12 @@ namespace ICQChat_Manager {
                                 if (Value2.Key != Value.Key && Value2.Value["room"] == Online[Value.Key]["room"]) {
                                     SendMessage(Value2.Key, operatorif(messages["userkicked"].Replace("<user:uin>", data[Users.Get.TypeInfo.Uin])
                                                                                                     .Replace("<user:id>", data[Users.Get.TypeInfo.Id])
-                                                                                                    .Replace("<user:nick>", data[Users.Get.TypeInfo.Name])
-                                                                                                    .Replace("<user:group>", data[Users.Get.TypeInfo.GroupId])
-                                                                                                    .Replace("<user:name>", data[Users.Get.TypeInfo.Fio])
+                                                                                                    .Replace("<user:nick>", data[Users.Get.TypeInfo.Nick])
+                                                                                                    .Replace("<user:group>", data[Users.Get.TypeInfo.Group])
+                                                                                                    .Replace("<user:name>", data[Users.Get.TypeInfo.Name])
                                                                                                     .Replace("<user:sex>", data[Users.Get.TypeInfo.Sex])
                                                                                                     .Replace("<user:city>", data[Users.Get.TypeInfo.City])
-                                                                                                    .Replace("<user:money>", data[Users.Get.TypeInfo.Bonus])
+                                                                                                    .Replace("<user:money>", data[Users.Get.TypeInfo.Money])
                                                                                                     .Replace("<user:status>", data[Users.Get.TypeInfo.Status])));
                                 }
                             }
@@ -289,43 +289,43 @@ namespace ICQChat_Manager {
             XPathNavigator xpathnavigator = xmldoc.CreateNavigator();
             foreach (XPathNavigator xpathnav in xpathnavigator.Select("//status")) {
                 switch (Status) {
-                    case Interface.ICQStatus.GP:           // На связи
+                    case Interface.ICQStatus.freeforchat:           // На связи
                         xpathnav.SetValue("1");
                         break;
-                    case Interface.ICQStatus.А:            // Злой
+                    case Interface.ICQStatus.evil:            // Злой
                         xpathnav.SetValue("2");
                         break;
-                    case Interface.ICQStatus.DepressioN:   // Депрессия
+                    case Interface.ICQStatus.depression:   // Депрессия
                         xpathnav.SetValue("3");
                         break;
-                    case Interface.ICQStatus.B_DOMI:       // Дома
+                    case Interface.ICQStatus.atHome:       // Дома
                         xpathnav.SetValue("4");
                         break;
-                    case Interface.ICQStatus.BOT:              // На работе
+                    case Interface.ICQStatus.atWork:              // На работе
                         xpathnav.SetValue("5");
                         break;
-                    case Interface.ICQStatus.Y:            // Кушаю
+                    case Interface.ICQStatus.eating:            // Кушаю
                         xpathnav.SetValue("6");
                         break;
-                    case Interface.ICQStatus.AWAY:             // Отошел
+                    case Interface.ICQStatus.away:             // Отошел
                         xpathnav.SetValue("7");
                         break;
-                    case Interface.ICQStatus.N_A:              // Недоступен
+                    case Interface.ICQStatus.na:              // Недоступен
                         xpathnav.SetValue("8");
                         break;
-                    case Interface.ICQStatus.Occupied:                 // Занят
+                    case Interface.ICQStatus.occupied:                 // Занят
                         xpathnav.SetValue("9");
                         break;
-                    case Interface.ICQStatus.DND:              // Не беспокоить
+                    case Interface.ICQStatus.dnd:              // Не беспокоить
                         xpathnav.SetValue("10");
                         break;
-                    case Interface.ICQStatus.Online:       // В сети
+                    case Interface.ICQStatus.online:       // В сети
                         xpathnav.SetValue("11");
                         break;
-                    case Interface.ICQStatus.Inv1sible:        // Невидимый
+                    case Interface.ICQStatus.invisible:        // Невидимый
                         xpathnav.SetValue("12");
                         break;
-                    case Interface.ICQStatus.Inv1sible2:   // Невидимый для всех
+                    case Interface.ICQStatus.invisibleAll:   // Невидимый для всех
                         xpathnav.SetValue("13");
                         break;
                 }
@@ -334,7 +334,7 @@ namespace ICQChat_Manager {
         }
 
         private void готовПоболтатьToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.GP;                        icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.GP);
+            Status = Interface.ICQStatus.freeforchat;                        icq.SetStatus(Interface.ICQStatus.freeforchat);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = true;
             злойToolStripMenuItem.Checked = false;
@@ -354,7 +354,7 @@ namespace ICQChat_Manager {
         }
 
         private void злойToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.А;                         icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.А);
+            Status = Interface.ICQStatus.evil;                         icq.SetStatus(Interface.ICQStatus.evil);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = false;
             злойToolStripMenuItem.Checked = true;
@@ -374,7 +374,7 @@ namespace ICQChat_Manager {
         }
 
         private void депрессияToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.DepressioN;                icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.DepressioN);
+            Status = Interface.ICQStatus.depression;                icq.SetStatus(Interface.ICQStatus.depression);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = false;
             злойToolStripMenuItem.Checked = false;
@@ -394,7 +394,7 @@ namespace ICQChat_Manager {
         }
 
         private void домаToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.B_DOMI;                    icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.B_DOMI);
+            Status = Interface.ICQStatus.atHome;                    icq.SetStatus(Interface.ICQStatus.atHome);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = false;
             злойToolStripMenuItem.Checked = false;
@@ -414,7 +414,7 @@ namespace ICQChat_Manager {
         }
 
         private void наРаботеToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.BOT;                       icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.BOT);
+            Status = Interface.ICQStatus.atWork;                       icq.SetStatus(Interface.ICQStatus.atWork);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = false;
             злойToolStripMenuItem.Checked = false;
@@ -434,7 +434,7 @@ namespace ICQChat_Manager {
         }
 
         private void кушаюToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.Y;                         icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.Y);
+            Status = Interface.ICQStatus.eating;                         icq.SetStatus(Interface.ICQStatus.eating);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = false;
             злойToolStripMenuItem.Checked = false;
@@ -454,7 +454,7 @@ namespace ICQChat_Manager {
         }
 
         private void отошелToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.AWAY;                      icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.AWAY);
+            Status = Interface.ICQStatus.away;                      icq.SetStatus(Interface.ICQStatus.away);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = false;
             злойToolStripMenuItem.Checked = false;
@@ -474,7 +474,7 @@ namespace ICQChat_Manager {
         }
 
         private void недоступенToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.N_A;                       icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.N_A);
+            Status = Interface.ICQStatus.na;                       icq.SetStatus(Interface.ICQStatus.na);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = false;
             злойToolStripMenuItem.Checked = false;
@@ -494,7 +494,7 @@ namespace ICQChat_Manager {
         }
 
         private void занятToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.Occupied;                  icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.Occupied);
+            Status = Interface.ICQStatus.occupied;                  icq.SetStatus(Interface.ICQStatus.occupied);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = false;
             злойToolStripMenuItem.Checked = false;
@@ -514,7 +514,7 @@ namespace ICQChat_Manager {
         }
 
         private void неБеспокоитьToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.DND;                       icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.DND);
+            Status = Interface.ICQStatus.dnd;                       icq.SetStatus(Interface.ICQStatus.dnd);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = false;
             злойToolStripMenuItem.Checked = false;
@@ -534,7 +534,7 @@ namespace ICQChat_Manager {
         }
 
         private void вСетиToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.Online;                    icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.Online);
+            Status = Interface.ICQStatus.online;                    icq.SetStatus(Interface.ICQStatus.online);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = false;
             злойToolStripMenuItem.Checked = false;
@@ -554,7 +554,7 @@ namespace ICQChat_Manager {
         }
 
         private void невидимыйToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.Inv1sible;                 icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.Inv1sible);
+            Status = Interface.ICQStatus.invisible;                 icq.SetStatus(Interface.ICQStatus.invisible);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = false;
             злойToolStripMenuItem.Checked = false;
@@ -574,7 +574,7 @@ namespace ICQChat_Manager {
         }
 
         private void невидимыйДляВсехToolStripMenuItem_Click(object sender, EventArgs e) {
-            Status = Interface.ICQStatus.Inv1sible2;                icq.SetStatus(ICQLibrary_NET.ICQ.ICQ_Status.Inv1sible2);
+            Status = Interface.ICQStatus.invisibleAll;                icq.SetStatus(Interface.ICQStatus.invisibleAll);
             #region [Status]
             готовПоболтатьToolStripMenuItem.Checked = false;
             злойToolStripMenuItem.Checked = false;

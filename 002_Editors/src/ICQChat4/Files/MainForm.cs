@@ -9,8 +9,6 @@ using System.Xml;
 using System.Xml.XPath;
 using System.IO;
 using System.Text;
-using WindowsFormsApplication1.Commands;
-using WindowsFormsApplication1;
 using Interface;
 using Components;
 using System.Linq;
@@ -91,6 +89,7 @@ namespace ICQChat_Manager
         private string server = "login.icq.com";
         private int port = 5190;
         private int timeout = 200;
+        private string updateurl = "http://updates.example/version.xml";
         private Thread Error = new Thread(() => { });
         public Hashtable plugins = new Hashtable();
         public ICQ.ICQXStatus xstatus = ICQLibrary_NET.ICQ.ICQXStatus.none;
@@ -122,6 +121,12 @@ namespace ICQChat_Manager
                         case "/timeout":
                             {
                                 if (a.Split(':').Length == 2) timeout = Convert.ToInt32(a.Split(':')[1]);
+                                break;
+                            }
+
+                        case "/update":
+                            {
+                                updateurl = a.Substring("/update:".Length);
                                 break;
                             }
 
@@ -477,6 +482,7 @@ namespace ICQChat_Manager
             if (!Directory.Exists(".\\logs")) Directory.CreateDirectory(".\\logs");
             if (!Directory.Exists(".\\logs\\messages")) Directory.CreateDirectory(".\\logs\\messages");
             LoadPlugins();
+            CreateHandle();
             new Thread(() => update()) { Name = "Check version", IsBackground = true }.Start();
             icq.onConnect += new ICQ.onConnectEventHandler(icq_onConnect);
             icq.onDisconnect += new ICQ.onDisconnectEventHandler(icq_onDisconnect);

@@ -5,7 +5,7 @@ using System.IO;
 using Components;
 using Interface;
 using ICQLibrary_NET;
-using ChatManager_API;
+using API.ChatManager;
 using System.Collections.Generic;
 using System.Threading;
 using Microsoft.VisualBasic;

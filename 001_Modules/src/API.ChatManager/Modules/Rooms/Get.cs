@@ -13,13 +13,13 @@ namespace API.ChatManager
             {
                 public enum TypeInfo
                 {
-                    ID,
-                    NAME,
-                    DESCRIPTION,
-                    CLOSED,
-                    HIDDEN,
-                    QUIZ,
-                    ACCESS,
+                    Id,
+                    Name,
+                    Description,
+                    Closed,
+                    Hidden,
+                    Quiz,
+                    Access,
                 }
                 public static Dictionary<TypeInfo, string> Operation(long id)
                 {
@@ -33,13 +33,13 @@ namespace API.ChatManager
                         {
                             fileReadStreamRooms.Close();
                             Dictionary<TypeInfo, string> dicTypeIdStringRoomInfo = new Dictionary<TypeInfo, string>();
-                            dicTypeIdStringRoomInfo.Add(TypeInfo.ID, docXml.GetElementsByTagName("id")[i].InnerText);
-                            dicTypeIdStringRoomInfo.Add(TypeInfo.NAME, docXml.GetElementsByTagName("name")[i].InnerText);
-                            dicTypeIdStringRoomInfo.Add(TypeInfo.DESCRIPTION, docXml.GetElementsByTagName("description")[i].InnerText);
-                            dicTypeIdStringRoomInfo.Add(TypeInfo.CLOSED, docXml.GetElementsByTagName("closed")[i].InnerText);
-                            dicTypeIdStringRoomInfo.Add(TypeInfo.HIDDEN, docXml.GetElementsByTagName("hidden")[i].InnerText);
-                            dicTypeIdStringRoomInfo.Add(TypeInfo.QUIZ, docXml.GetElementsByTagName("quiz")[i].InnerText);
-                            dicTypeIdStringRoomInfo.Add(TypeInfo.ACCESS, docXml.GetElementsByTagName("access")[i].InnerText);
+                            dicTypeIdStringRoomInfo.Add(TypeInfo.Id, docXml.GetElementsByTagName("id")[i].InnerText);
+                            dicTypeIdStringRoomInfo.Add(TypeInfo.Name, docXml.GetElementsByTagName("name")[i].InnerText);
+                            dicTypeIdStringRoomInfo.Add(TypeInfo.Description, docXml.GetElementsByTagName("description")[i].InnerText);
+                            dicTypeIdStringRoomInfo.Add(TypeInfo.Closed, docXml.GetElementsByTagName("closed")[i].InnerText);
+                            dicTypeIdStringRoomInfo.Add(TypeInfo.Hidden, docXml.GetElementsByTagName("hidden")[i].InnerText);
+                            dicTypeIdStringRoomInfo.Add(TypeInfo.Quiz, docXml.GetElementsByTagName("quiz")[i].InnerText);
+                            dicTypeIdStringRoomInfo.Add(TypeInfo.Access, docXml.GetElementsByTagName("access")[i].InnerText);
                             return dicTypeIdStringRoomInfo;
                         }
                     }

@@ -12,13 +12,13 @@ namespace API.ChatManager
             {
                 public enum TypeInfo
                 {
-                    ID,
-                    NAME,
-                    DESCRIPTION,
-                    CLOSED,
-                    HIDDEN,
-                    QUIZ,
-                    ACCESS,
+                    Id,
+                    Name,
+                    Description,
+                    Closed,
+                    Hidden,
+                    Quiz,
+                    Access,
                 }
                 public static bool Operation(long id, TypeInfo typeInfo, string value)
                 {

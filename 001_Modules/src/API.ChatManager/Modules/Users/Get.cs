@@ -13,24 +13,24 @@ namespace API.ChatManager
             {
                 public enum TypeId
                 {
-                    UIN,
-                    ID,
+                    Uin,
+                    Id,
                 }
                 public enum TypeInfo
                 {
-                    UIN,
-                    ID,
-                    NICK,
-                    GROUP,
-                    PERSONALINFO,
-                    NAME,
-                    SEX,
-                    CITY,
-                    MONEY,
-                    STATUS,
-                    IGNOREPM,
-                    BLOCKNICK,
-                    REGTIMESTAMP,
+                    Uin,
+                    Id,
+                    Nick,
+                    Group,
+                    PersonalInfo,
+                    Name,
+                    Sex,
+                    City,
+                    Money,
+                    Status,
+                    IgnorePm,
+                    BlockInfo,
+                    RegTimestamp,
                 }
                 public static Dictionary<TypeInfo, string> Operation(TypeId type, long id)
                 {
@@ -40,42 +40,42 @@ namespace API.ChatManager
                     XmlNodeList listXmlUsersUser = docXml.GetElementsByTagName("user");
                     for (int i = 0; i < listXmlUsersUser.Count; i++)
                     {
-                        if (type == TypeId.UIN && docXml.GetElementsByTagName("uin")[i].InnerText == Convert.ToString(id))
+                        if (type == TypeId.Uin && docXml.GetElementsByTagName("uin")[i].InnerText == Convert.ToString(id))
                         {
                             fileReadStreamUsers.Close();
                             Dictionary<TypeInfo, string> dicTypeIdStringUserInfo = new Dictionary<TypeInfo, string>();
-                            dicTypeIdStringUserInfo.Add(TypeInfo.UIN, docXml.GetElementsByTagName("uin")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.ID, docXml.GetElementsByTagName("id")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.NICK, docXml.GetElementsByTagName("nick")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.GROUP, docXml.GetElementsByTagName("group")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.PERSONALINFO, docXml.GetElementsByTagName("personalinfo")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.NAME, docXml.GetElementsByTagName("name")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.SEX, docXml.GetElementsByTagName("sex")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.CITY, docXml.GetElementsByTagName("city")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.MONEY, docXml.GetElementsByTagName("money")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.STATUS, docXml.GetElementsByTagName("status")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.IGNOREPM, docXml.GetElementsByTagName("ignorepm")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.BLOCKNICK, docXml.GetElementsByTagName("blocknick")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.REGTIMESTAMP, docXml.GetElementsByTagName("regtimestamp")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Uin, docXml.GetElementsByTagName("uin")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Id, docXml.GetElementsByTagName("id")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Nick, docXml.GetElementsByTagName("nick")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Group, docXml.GetElementsByTagName("group")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.PersonalInfo, docXml.GetElementsByTagName("personalinfo")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Name, docXml.GetElementsByTagName("name")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Sex, docXml.GetElementsByTagName("sex")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.City, docXml.GetElementsByTagName("city")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Money, docXml.GetElementsByTagName("money")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Status, docXml.GetElementsByTagName("status")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.IgnorePm, docXml.GetElementsByTagName("ignorepm")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.BlockInfo, docXml.GetElementsByTagName("blocknick")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.RegTimestamp, docXml.GetElementsByTagName("regtimestamp")[i].InnerText);
                             return dicTypeIdStringUserInfo;
                         }
-                        if (type != TypeId.UIN && docXml.GetElementsByTagName("id")[i].InnerText == Convert.ToString(id))
+                        if (type != TypeId.Uin && docXml.GetElementsByTagName("id")[i].InnerText == Convert.ToString(id))
                         {
                             fileReadStreamUsers.Close();
                             Dictionary<TypeInfo, string> dicTypeIdStringUserInfo = new Dictionary<TypeInfo, string>();
-                            dicTypeIdStringUserInfo.Add(TypeInfo.UIN, docXml.GetElementsByTagName("uin")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.ID, docXml.GetElementsByTagName("id")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.NICK, docXml.GetElementsByTagName("nick")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.GROUP, docXml.GetElementsByTagName("group")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.PERSONALINFO, docXml.GetElementsByTagName("personalinfo")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.NAME, docXml.GetElementsByTagName("name")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.SEX, docXml.GetElementsByTagName("sex")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.CITY, docXml.GetElementsByTagName("city")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.MONEY, docXml.GetElementsByTagName("money")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.STATUS, docXml.GetElementsByTagName("status")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.IGNOREPM, docXml.GetElementsByTagName("ignorepm")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.BLOCKNICK, docXml.GetElementsByTagName("blocknick")[i].InnerText);
-                            dicTypeIdStringUserInfo.Add(TypeInfo.REGTIMESTAMP, docXml.GetElementsByTagName("regtimestamp")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Uin, docXml.GetElementsByTagName("uin")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Id, docXml.GetElementsByTagName("id")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Nick, docXml.GetElementsByTagName("nick")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Group, docXml.GetElementsByTagName("group")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.PersonalInfo, docXml.GetElementsByTagName("personalinfo")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Name, docXml.GetElementsByTagName("name")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Sex, docXml.GetElementsByTagName("sex")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.City, docXml.GetElementsByTagName("city")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Money, docXml.GetElementsByTagName("money")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.Status, docXml.GetElementsByTagName("status")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.IgnorePm, docXml.GetElementsByTagName("ignorepm")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.BlockInfo, docXml.GetElementsByTagName("blocknick")[i].InnerText);
+                            dicTypeIdStringUserInfo.Add(TypeInfo.RegTimestamp, docXml.GetElementsByTagName("regtimestamp")[i].InnerText);
                             return dicTypeIdStringUserInfo;
                         }
                     }

@@ -12,24 +12,24 @@ namespace API.ChatManager
             {
                 public enum TypeId
                 {
-                    UIN,
-                    ID,
+                    Uin,
+                    Id,
                 }
                 public enum TypeInfo
                 {
-                    UIN,
-                    ID,
-                    NICK,
-                    GROUP,
-                    PERSONALINFO,
-                    NAME,
-                    SEX,
-                    CITY,
-                    MONEY,
-                    STATUS,
-                    IGNOREPM,
-                    BLOCKNICK,
-                    REGTIMESTAMP,
+                    Uin,
+                    Id,
+                    Nick,
+                    Group,
+                    PersonalInfo,
+                    Name,
+                    Sex,
+                    City,
+                    Money,
+                    Status,
+                    IgnorePm,
+                    BlockInfo,
+                    RegTimestamp,
                 }
                 public static bool Operation(TypeId typeId, long id, TypeInfo typeInfo, string value)
                 {
@@ -41,13 +41,13 @@ namespace API.ChatManager
                     XmlNodeList listXmlUsersUser = docUsersXml.GetElementsByTagName("user");
                     foreach (XmlNode itemUserXml in listXmlUsersUser)
                     {
-                        if (typeId == TypeId.UIN && Convert.ToInt64(itemUserXml["uin"].InnerText) == id)
+                        if (typeId == TypeId.Uin && Convert.ToInt64(itemUserXml["uin"].InnerText) == id)
                         {
                             itemUserXml[xmlNodesType[(int)typeInfo]].InnerText = value;
                             docUsersXml.Save(Environment.CurrentDirectory + "\\data\\users.xml");
                             return true;
                         }
-                        if (typeId == TypeId.ID && Convert.ToInt64(itemUserXml["id"].InnerText) == id)
+                        if (typeId == TypeId.Id && Convert.ToInt64(itemUserXml["id"].InnerText) == id)
                         {
                             itemUserXml[xmlNodesType[(int)typeInfo]].InnerText = value;
                             docUsersXml.Save(Environment.CurrentDirectory + "\\data\\users.xml");

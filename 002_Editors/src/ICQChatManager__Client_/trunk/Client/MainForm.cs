@@ -76,7 +76,7 @@ namespace ICQChat_Manager
                                             this.ErrorMessage(errorBox, 320, 13, "База данных пользователей устарела!\nБаза данных будет исправлена автоматически.");
                                         }));
                                     }
-                                
+                                    fix = 1;
                                 }
                                 if(fix == 1)
                                 {
@@ -193,7 +193,7 @@ namespace ICQChat_Manager
             }
         }
         #endregion
-        public void SetXStatus(ICQXStatus xstatus, string text)
+        public void SetXStatus(ICQ.ICQXStatus xstatus, string text)
         {
             icq.SetXStatus(xstatus, text);
         }
@@ -221,43 +221,43 @@ namespace ICQChat_Manager
             
             switch (status)
             {
-                case ICQStatus.StatusAway:
+                case ICQStatus.away:
                     отошелToolStripMenuItem.Checked = true;
                     break;
-                case ICQStatus.StatusAngry:
+                case ICQStatus.evil:
                     злойToolStripMenuItem.Checked = true;
                     break;
-                case ICQStatus.StatusDepressive:
+                case ICQStatus.depression:
                     депрессияToolStripMenuItem.Checked = true;
                     break;
-                case ICQStatus.StatusDND:
+                case ICQStatus.dnd:
                     неБеспокоитьToolStripMenuItem.Checked = true;
                     break;
-                case ICQStatus.StatusEat:
+                case ICQStatus.eating:
                     кушаюToolStripMenuItem.Checked = true;
                     break;
-                case ICQStatus.StatusFFC:
+                case ICQStatus.freeforchat:
                     готовПоболтатьToolStripMenuItem.Checked = true;
                     break;
-                case ICQStatus.StatusHome:
+                case ICQStatus.atHome:
                     домаToolStripMenuItem.Checked = true;
                     break;
-                case ICQStatus.StatusInvisible:
+                case ICQStatus.invisible:
                     невидимыйToolStripMenuItem.Checked = true;
                     break;
-                case ICQStatus.StatusNA:
+                case ICQStatus.na:
                     недоступенToolStripMenuItem.Checked = true;
                     break;
-                case ICQStatus.StatusOccupied:
+                case ICQStatus.occupied:
                     занятToolStripMenuItem.Checked = true;
                     break;
-                case ICQStatus.StatusOnline:
+                case ICQStatus.online:
                     вСетиToolStripMenuItem.Checked = true;
                     break;
-                case ICQStatus.StatusPrivate:
+                case ICQStatus.invisibleAll:
                     невидимыйДляВсехToolStripMenuItem.Checked = true;
                     break;
-                case ICQStatus.StatusWork:
+                case ICQStatus.atWork:
                     наРаботеToolStripMenuItem.Checked = true;
                     break;
             }
@@ -282,14 +282,14 @@ namespace ICQChat_Manager
                         webclient.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
                         webclient.Headers.Add("user-agent", "Mozilla/4.0 (compatible; MSIE 8.0; Windows NT 6.1; Win64; x64; Trident/4.0; Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1; SV1) ; .NET CLR 2.0.50727; SLCC2; .NET CLR 3.5.30729; .NET CLR 3.0.30729; Media Center PC 6.0; Tablet PC 2.0; .NET4.0C; .NET4.0E)");
                         XmlDocument updateXml = new XmlDocument();
-                        updateXml.LoadXml(webclient.DownloadString("http://updates.example/version.xml"));
+                        updateXml.LoadXml(webclient.DownloadString(updateurl));
                         if (Convert.ToInt32(Encoding.UTF8.GetString(Convert.FromBase64String(updateXml.SelectSingleNode("/general/version").InnerText))) <= version)
                         {
-                            notifyIcon1.ShowBalloonTip(25, "ICQChat Manager", "Новых обновлений не обнаружено.", ToolTipIcon.Info);
+                            Invoke(new MethodInvoker(() => notifyIcon1.ShowBalloonTip(25, "ICQChat Manager", "Новых обновлений не обнаружено.", ToolTipIcon.Info)));
                         }
                         else
                         {
-                            notifyIcon1.ShowBalloonTip(25, "ICQChat Manager", "Доступно новое обновление, посетите официальный сайт программы.", ToolTipIcon.Info);
+                            Invoke(new MethodInvoker(() => notifyIcon1.ShowBalloonTip(25, "ICQChat Manager", "Доступно новое обновление, посетите официальный сайт программы.", ToolTipIcon.Info)));
                         }
                         return;
                     }
@@ -297,7 +297,7 @@ namespace ICQChat_Manager
             }
             catch (Exception)
             {
-                notifyIcon1.ShowBalloonTip(25, "ICQChat Manager", "Проверка обновлений недоступна.", ToolTipIcon.Error);
+                Invoke(new MethodInvoker(() => notifyIcon1.ShowBalloonTip(25, "ICQChat Manager", "Проверка обновлений недоступна.", ToolTipIcon.Error)));
             }
         }
         #endregion
@@ -632,8 +632,8 @@ namespace ICQChat_Manager
                     отключитьсяToolStripMenuItem1.Enabled = true;
                     this.Invoke(new LogAddDelegate(LogAdd), "Информация", "Подключение...");
 
-                    if (q != null)
-                        q(this, null);
+                    if (ConnectingEvent != null)
+                        ConnectingEvent(this, null);
                 }
             }
         }
@@ -702,8 +702,8 @@ namespace ICQChat_Manager
             this.Invoke(new LogAddDelegate(LogAdd), "Информация", "Соединение установлено.");
             this.Log.MdiParent = this;
             this.Log.Show();
-            if (p != null)
-                p(this, null);
+            if (ConnectedEvent != null)
+                ConnectedEvent(this, null);
 
 
         }
@@ -729,8 +729,8 @@ namespace ICQChat_Manager
             options.radioButton2.Checked = false;
             options.checkBox11.Checked = false;
 
-            if (r != null)
-                r(this, null);
+            if (DisconnectedEvent != null)
+                DisconnectedEvent(this, null);
         }
         private void icq_onError(string message)
         {
@@ -760,8 +760,8 @@ namespace ICQChat_Manager
             Error.Name = "ICQ Error";
             Error.Start();
 
-            if (r != null)
-                r(this, null);
+            if (DisconnectedEvent != null)
+                DisconnectedEvent(this, null);
         }
         #endregion
     }

@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using ICQChat_Manager;
+using Stubs;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ICQChatManager.Tests
+{
+    /// <summary>
+    /// The program as a user starts it: MainForm in a folder that holds data/, on one UI thread that runs the
+    /// message loop (timers, Invoke), and the stand-in ICQ server on a free loopback port.
+    /// </summary>
+    public sealed class ChatHost : IDisposable
+    {
+        public const string BotUin = "100100";
+        public const string BotPassword = "пароль";
+        private static readonly Form ui = StartUi();
+        public readonly string Dir;
+        public readonly MainForm Form;
+        public readonly IcqServer Server;
+        /// <summary>Texts of the tray balloons shown so far (the update check)</summary>
+        public readonly List<string> Balloons = new List<string>();
+        private readonly List<string> printed = new List<string>();
+
+        public ChatHost(Action<string> prepare = null)
+        {
+            Dir = Path.Combine(Path.GetTempPath(), "icqchat-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(Dir, "data"));
+            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data")))
+                File.Copy(file, Path.Combine(Dir, "data", Path.GetFileName(file)));
+            if (prepare != null) prepare(Dir);
+            Environment.CurrentDirectory = Dir;
+            Server = new IcqServer(0, new Dictionary<string, Account> { { BotUin, new Account { Password = BotPassword, Auth = true } } });
+            Server.Print = line => { lock (printed) printed.Add(line); };
+            Server.Start();
+            Form = Ui(() =>
+            {
+                MainForm form = new MainForm();
+                ((NotifyIcon)typeof(MainForm).GetField("notifyIcon1", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).BalloonTipShown += (s, e) =>
+                {
+                    lock (Balloons) Balloons.AddRange(Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow").Select(f => f.Text));
+                };
+                form.Show();
+                return form;
+            });
+            Set("server", "127.0.0.1");
+            Set("port", Server.Port);
+            WaitFor(() => LogText.Contains("Проверка базы данных пользователей"));
+            if (Xml("settings.xml").Contains("<checkupdate>1</checkupdate>")) WaitFor(() => { lock (Balloons) return Balloons.Count > 0; });
+        }
+
+        public string LogText { get { return Ui(() => Get<Log>("Log").textBox2.Text); } }
+        public string MessagesText { get { return Ui(() => Get<Log>("Log").textBox1.Text); } }
+
+        public static T Ui<T>(Func<T> f)
+        {
+            return (T)ui.Invoke(f);
+        }
+
+        public static void Ui(Action a)
+        {
+            ui.Invoke(a);
+        }
+
+        public T Get<T>(string field)
+        {
+            return (T)typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(Form);
+        }
+
+        public void Set(string field, object value)
+        {
+            typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(Form, value);
+        }
+
+        /// <summary>Calls a MainForm method (menu handler, timer tick ...) on the UI thread.</summary>
+        public object Call(string method, params object[] args)
+        {
+            MethodInfo m = typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            return Ui(() => m.Invoke(Form, m.GetParameters().Length == 2 && args.Length == 0 ? new object[] { null, EventArgs.Empty } : args));
+        }
+
+        /// <summary>Sets one node of settings.xml, as the settings dialog would.</summary>
+        public void Setting(string name, string value)
+        {
+            XmlDocument xml = new XmlDocument();
+            xml.Load(Path.Combine(Dir, "settings.xml"));
+            xml.SelectSingleNode("//" + name).InnerText = value;
+            xml.Save(Path.Combine(Dir, "settings.xml"));
+        }
+
+        public string Xml(string file)
+        {
+            return File.ReadAllText(Path.Combine(Dir, file));
+        }
+
+        public void Connect()
+        {
+            Setting("uin", BotUin);
+            Setting("password", BotPassword);
+            Ui(() => Form.Connect());
+            WaitFor(() => Ui(() => Form.Text) == "ICQChat Manager [В сети]");
+            WaitPrinted(BotUin + " в сети");
+        }
+
+        /// <summary>A user of the chat types a line at the stand-in server's console.</summary>
+        public void Say(string uin, string text)
+        {
+            Server.Command(uin + " " + text);
+        }
+
+        /// <summary>Waits for a message that the bot sent to uin and that contains text; returns the whole message.</summary>
+        public string Reply(string uin, string text)
+        {
+            string line = null;
+            WaitFor(() => (line = Printed().FirstOrDefault(l => l.StartsWith("-> " + uin + ": ") && l.Contains(text))) != null);
+            lock (printed) printed.Remove(line);
+            return line.Substring(("-> " + uin + ": ").Length);
+        }
+
+        public string WaitPrinted(string text)
+        {
+            string line = null;
+            WaitFor(() => (line = Printed().FirstOrDefault(l => l.Contains(text))) != null);
+            return line;
+        }
+
+        public string[] Printed()
+        {
+            lock (printed) return printed.ToArray();
+        }
+
+        public void ClearPrinted()
+        {
+            lock (printed) printed.Clear();
+        }
+
+        public static void WaitFor(Func<bool> condition, int milliseconds = 15000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end) throw new TimeoutException("condition not met in " + milliseconds + " ms");
+                Thread.Sleep(50);
+            }
+        }
+
+        public void Dispose()
+        {
+            Ui(() =>
+            {
+                if (Form.icq.KeepAlive) Form.icq.DisConnect();
+                Form.Hide();
+                // Mono's NotifyIcon finalizer talks to X after the UI thread is gone; the form is left alive instead
+                GC.SuppressFinalize(Get<NotifyIcon>("notifyIcon1"));
+            });
+            Server.Stop();
+        }
+
+        private static Form StartUi()
+        {
+            Form host = null;
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Thread thread = new Thread(() =>
+            {
+                host = new Form();
+                IntPtr handle = host.Handle;
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true, Name = "UI" };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.WaitOne();
+            return host;
+        }
+    }
+}
