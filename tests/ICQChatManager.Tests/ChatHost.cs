@@ -21,7 +21,7 @@ namespace ICQChatManager.Tests
     public sealed class ChatHost : IDisposable
     {
         public const string BotUin = "100100";
-        public const string BotPassword = "пароль";
+        public const string BotPassword = "secret";
         private static readonly Form ui = StartUi();
         public readonly string Dir;
         public readonly MainForm Form;
@@ -85,6 +85,12 @@ namespace ICQChatManager.Tests
         {
             MethodInfo m = typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             return Ui(() => m.Invoke(Form, m.GetParameters().Length == 2 && args.Length == 0 ? new object[] { null, EventArgs.Empty } : args));
+        }
+
+        /// <summary>A control of one of the program's windows, by name.</summary>
+        public static T Control<T>(Control window, string name) where T : Control
+        {
+            return (T)window.Controls.Find(name, true)[0];
         }
 
         /// <summary>Sets one node of settings.xml, as the settings dialog would.</summary>
