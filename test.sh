@@ -5,7 +5,7 @@ cd "$(dirname "$0")"
 dotnet build ICQChatManager.slnx -c Release -nologo -v quiet
 cd tests/ICQChatManager.Tests/bin/Release
 status=0
-MONO_IOMAP=all xvfb-run -a -s "-screen 0 1024x768x24" mono xunit.console.exe ICQChatManager.Tests.dll -noappdomain -xml results.xml || status=$?
+MONO_IOMAP=all timeout 1200 xvfb-run -a -s "-screen 0 1024x768x24" mono xunit.console.exe ICQChatManager.Tests.dll -noappdomain -xml results.xml || status=$?
 python3 - <<'PY'
 import xml.etree.ElementTree as ET
 a = ET.parse("results.xml").getroot().find("assembly")

@@ -87,6 +87,13 @@ namespace ICQChatManager.Tests
             return Ui(() => m.Invoke(Form, m.GetParameters().Length == 2 && args.Length == 0 ? new object[] { null, EventArgs.Empty } : args));
         }
 
+        /// <summary>Starts a MainForm method on the UI thread without waiting (for handlers that show a modal dialog).</summary>
+        public void Begin(string method)
+        {
+            MethodInfo m = typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            Ui(() => { Form.BeginInvoke(new Action(() => m.Invoke(Form, new object[] { null, EventArgs.Empty }))); });
+        }
+
         /// <summary>A control of one of the program's windows, by name.</summary>
         public static T Control<T>(Control window, string name) where T : Control
         {

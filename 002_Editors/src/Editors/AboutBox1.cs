@@ -17,7 +17,7 @@ namespace ICQChat_Manager
         private void InitializeComponent()
         {
             this.label1 = new Label { Location = new Point(12, 12), Size = new Size(300, 60), Name = "label1",
-                Text = "ICQChat Manager" + Environment.NewLine + "Версия " + Application.ProductVersion + Environment.NewLine + "Чат для ICQ" };
+                Text = "ICQChat Manager" + Environment.NewLine + "Версия " + typeof(AboutBox1).Assembly.GetName().Version.ToString(2) + Environment.NewLine + "Чат для ICQ" };
             this.button1 = new Button { Location = new Point(212, 80), Size = new Size(100, 25), Text = "OK", DialogResult = DialogResult.OK, Name = "button1" };
             this.ClientSize = new Size(324, 117);
             this.Controls.AddRange(new Control[] { this.label1, this.button1 });
