@@ -285,7 +285,12 @@ namespace ICQLibrary_NET {
             lock (sendLock) {
                 snac.AddRange(Uint32toBytes(++requestId));
                 snac.AddRange(data);
-                WriteFlap(stream, 2, snac.ToArray());
+                try {
+                    WriteFlap(stream, 2, snac.ToArray());
+                }
+                catch (Exception) {
+                    // не в сети: о разрыве сообщает поток сессии
+                }
             }
         }
 

@@ -133,7 +133,14 @@ namespace ICQChatManager.Tests
         public string Reply(string uin, string text)
         {
             string line = null;
-            WaitFor(() => (line = Printed().FirstOrDefault(l => l.StartsWith("-> " + uin + ": ") && l.Contains(text))) != null);
+            try
+            {
+                WaitFor(() => (line = Printed().FirstOrDefault(l => l.StartsWith("-> " + uin + ": ") && l.Contains(text))) != null);
+            }
+            catch (TimeoutException)
+            {
+                throw new TimeoutException("no reply to " + uin + " with «" + text + "»; printed:\n" + string.Join("\n", Printed()));
+            }
             lock (printed) printed.Remove(line);
             return line.Substring(("-> " + uin + ": ").Length);
         }

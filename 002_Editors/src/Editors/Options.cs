@@ -111,7 +111,7 @@ namespace ICQChat_Manager
         {
             this.numericUpDown2 = Add("UIN:", Number(4294967295M));
             this.maskedTextBox1 = Add("Пароль:", new MaskedTextBox { PasswordChar = '*' });
-            this.textBox3 = Add("Администраторы (UIN через запятую):", new TextBox());
+            this.textBox3 = Add("Администраторы (UIN):", new TextBox());
             this.checkBox1 = Add("Выкидывать бездействующих пользователей", new CheckBox());
             this.numericUpDown3 = Add("Выкидывать через (сек.):", Number(1000000));
             this.numericUpDown1 = Add("Предупреждать через (сек.):", Number(1000000));
