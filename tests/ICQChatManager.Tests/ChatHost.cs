@@ -91,7 +91,13 @@ namespace ICQChatManager.Tests
         public void Begin(string method)
         {
             MethodInfo m = typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            Ui(() => { Form.BeginInvoke(new Action(() => m.Invoke(Form, new object[] { null, EventArgs.Empty }))); });
+            UiBegin(() => m.Invoke(Form, new object[] { null, EventArgs.Empty }));
+        }
+
+        /// <summary>Runs an action on the UI thread without waiting (it may show a modal dialog).</summary>
+        public static void UiBegin(Action a)
+        {
+            ui.BeginInvoke(a);
         }
 
         /// <summary>A control of one of the program's windows, by name.</summary>
