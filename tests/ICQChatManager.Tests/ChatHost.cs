@@ -182,12 +182,15 @@ namespace ICQChatManager.Tests
         {
             Ui(() =>
             {
+                foreach (string timer in new[] { "timer1", "timer2", "timer3" }) Get<System.Windows.Forms.Timer>(timer).Enabled = false;
                 if (Form.icq.KeepAlive) Form.icq.DisConnect();
                 Form.Hide();
                 // Mono's NotifyIcon finalizer talks to X after the UI thread is gone; the form is left alive instead
                 GC.SuppressFinalize(Get<NotifyIcon>("notifyIcon1"));
             });
             Server.Stop();
+            // lets the last queued messages (timer3's sender thread) finish while this folder is still current
+            Thread.Sleep(1000);
         }
 
         private static Form StartUi()
