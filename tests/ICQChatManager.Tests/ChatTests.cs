@@ -247,7 +247,7 @@ namespace ICQChatManager.Tests
         }
 
         [Fact]
-        public void IdleUsersAreWarnedThenKicked()
+        public void IdleUsersAreWarnedThenKickedAndUsersWithoutARoomDropped()
         {
             using (ChatHost host = Chat())
             {
@@ -265,6 +265,15 @@ namespace ICQChatManager.Tests
                 host.Reply(B, "Вася выкинут из чата.");
                 Assert.False(host.Form.Online.ContainsKey(222001));
                 Assert.True(host.Form.Online.ContainsKey(222002));
+
+                host.Say(C, "!рег Коля");
+                host.Reply(C, "Вы зарегистрированы!");
+                host.Say(C, "!вход");
+                host.Reply(C, "Вы вошли в чат.");
+                for (int i = 0; i < 119; i++) host.Call("timer1_Tick");
+                Assert.True(host.Form.Online.ContainsKey(222003));
+                host.Call("timer1_Tick");
+                Assert.False(host.Form.Online.ContainsKey(222003));
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using ICQChat_Manager;
 using Xunit;
@@ -88,6 +89,28 @@ namespace ICQChatManager.Tests
 
                 host.Server.Command("add 557");
                 ChatHost.WaitFor(() => host.LogText.Contains("UIN 557 добавил чат в контакт-лист."));
+            }
+        }
+
+        [Fact]
+        public void TrayMenuHidesAndShowsTheWindowAndExitAsksWhileConnected()
+        {
+            using (ChatHost host = new ChatHost())
+            {
+                host.Call("скрытьОкноToolStripMenuItem_Click");
+                Assert.False(ChatHost.Ui(() => host.Form.Visible));
+                Assert.True(ChatHost.Ui(() => host.Get<ToolStripMenuItem>("показатьОкноToolStripMenuItem").Enabled));
+                host.Call("показатьОкноToolStripMenuItem_Click");
+                Assert.True(ChatHost.Ui(() => host.Form.Visible));
+
+                host.Connect();
+                host.Begin("выходToolStripMenuItem1_Click_1");
+                Form question = null;
+                ChatHost.WaitFor(() => (question = ChatHost.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "ICQChat Manager" && f != host.Form))) != null);
+                ChatHost.Ui(() => question.DialogResult = DialogResult.No);
+                ChatHost.WaitFor(() => !ChatHost.Ui(() => question.Visible));
+                Assert.True(ChatHost.Ui(() => host.Form.Visible && !host.Form.IsDisposed));
+                Assert.True(host.Form.icq.KeepAlive);
             }
         }
     }

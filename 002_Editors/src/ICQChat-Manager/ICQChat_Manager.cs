@@ -85,7 +85,7 @@ namespace ICQChat_Manager {
                     if (Convert.ToInt64(Value.Value["time"]) < 120 || (groups[data[Users.Get.TypeInfo.Group]][0] != "1")) {
                         Value.Value["time"] = Convert.ToString(Convert.ToInt64(Value.Value["time"]) + 1);
                     }
-                    if (Value.Value["room"] == "") {
+                    if (Value.Value["room"] == "unknown") {
                         if (Convert.ToInt64(Value.Value["time"]) >= 120) {
                             OnlineClose.Add(Value.Key);
                         }
