@@ -23,6 +23,8 @@ namespace ICQChatManager.Tests
         public const string BotUin = "100100";
         public const string BotPassword = "secret";
         private static readonly Form ui = StartUi();
+        /// <summary>Actions started with UiBegin: a modal loop still open at the end keeps the process from exiting</summary>
+        private static readonly List<IAsyncResult> begun = new List<IAsyncResult>();
         public readonly string Dir;
         public readonly MainForm Form;
         public readonly IcqServer Server;
@@ -97,7 +99,21 @@ namespace ICQChatManager.Tests
         /// <summary>Runs an action on the UI thread without waiting (it may show a modal dialog).</summary>
         public static void UiBegin(Action a)
         {
-            ui.BeginInvoke(a);
+            begun.Add(ui.BeginInvoke(a));
+        }
+
+        /// <summary>Waits until every action started with UiBegin has returned (its modal dialog closed).</summary>
+        public static void Settle()
+        {
+            WaitFor(() => begun.All(r => r.IsCompleted));
+        }
+
+        /// <summary>Waits for the program's message box: a visible window titled "ICQChat Manager" that is not a MainForm.</summary>
+        public static Form WaitMessageBox()
+        {
+            Form box = null;
+            WaitFor(() => (box = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == "ICQChat Manager" && !(f is MainForm)))) != null);
+            return box;
         }
 
         /// <summary>A control of one of the program's windows, by name.</summary>
@@ -184,11 +200,13 @@ namespace ICQChatManager.Tests
             {
                 foreach (string timer in new[] { "timer1", "timer2", "timer3" }) Get<System.Windows.Forms.Timer>(timer).Enabled = false;
                 if (Form.icq.KeepAlive) Form.icq.DisConnect();
-                Form.Hide();
                 // Mono's NotifyIcon finalizer talks to X after the UI thread is gone; the form is left alive instead
                 GC.SuppressFinalize(Get<NotifyIcon>("notifyIcon1"));
             });
             Server.Stop();
+            // a dialog left open would keep the UI thread in its modal loop and the test process from exiting
+            try { Settle(); } finally { begun.Clear(); }
+            Ui(() => Form.Hide());
             // lets the last queued messages (timer3's sender thread) finish while this folder is still current
             Thread.Sleep(1000);
         }

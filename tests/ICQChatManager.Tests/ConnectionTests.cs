@@ -105,8 +105,7 @@ namespace ICQChatManager.Tests
 
                 host.Connect();
                 host.Begin("выходToolStripMenuItem1_Click_1");
-                Form question = null;
-                ChatHost.WaitFor(() => (question = ChatHost.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "ICQChat Manager" && f != host.Form))) != null);
+                Form question = ChatHost.WaitMessageBox();
                 ChatHost.Ui(() => question.DialogResult = DialogResult.No);
                 ChatHost.WaitFor(() => !ChatHost.Ui(() => question.Visible));
                 Assert.True(ChatHost.Ui(() => host.Form.Visible && !host.Form.IsDisposed));

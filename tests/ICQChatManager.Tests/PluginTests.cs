@@ -60,6 +60,7 @@ namespace ICQChatManager.Tests
                         ChatHost.Control<TextBox>(input, "input").Text = "Повторяю: ";
                         ChatHost.Control<Button>(input, "button1").PerformClick();
                     });
+                    ChatHost.Settle();
                     host.Say("222001", "!эхо снова");
                     Assert.Equal("Повторяю: снова", host.Reply("222001", "Повторяю:"));
                     Assert.DoesNotContain(host.Printed(), l => l.Contains("Такой команды нет"));

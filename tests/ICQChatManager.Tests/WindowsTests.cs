@@ -121,8 +121,7 @@ namespace ICQChatManager.Tests
             using (ChatHost host = new ChatHost(dir => File.WriteAllText(Path.Combine(dir, "data", "users.xml"), "<users version=\"11\">" + User.Replace("<group>1</group>", "<group>9</group>") + "</users>")))
             {
                 host.Begin("редакторПользователейToolStripMenuItem_Click");
-                Form box = null;
-                ChatHost.WaitFor(() => (box = ChatHost.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "ICQChat Manager" && f != host.Form))) != null);
+                Form box = ChatHost.WaitMessageBox();
                 ChatHost.Ui(() => box.Close());
                 Assert.False(ChatHost.Ui(() => host.Get<Form>("usersEditor").Visible));
             }
