@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using ICQChat_Manager;
 using Xunit;
@@ -107,7 +106,7 @@ namespace ICQChatManager.Tests
                 host.Begin("выходToolStripMenuItem1_Click_1");
                 Form question = ChatHost.WaitMessageBox();
                 ChatHost.Ui(() => question.DialogResult = DialogResult.No);
-                ChatHost.WaitFor(() => !ChatHost.Ui(() => question.Visible));
+                ChatHost.Settle();
                 Assert.True(ChatHost.Ui(() => host.Form.Visible && !host.Form.IsDisposed));
                 Assert.True(host.Form.icq.KeepAlive);
             }
