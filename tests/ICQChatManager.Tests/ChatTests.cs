@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Xml;
 using Xunit;
 using Users = API.ChatManager.Modules.Users;
 using TypeId = API.ChatManager.Modules.Users.Get.TypeId;
@@ -134,6 +137,16 @@ namespace ICQChatManager.Tests
                 host.Say(A, "!инфо 1");
                 string info = host.Reply(A, "Пользователь Василёк (ID 1)");
                 Assert.Contains("Имя: Василий\nПол: 1\nГород: Тула\nДеньги: 0\nСтатус: Скучаю", info.Replace("\r", ""));
+
+                // templates: a condition inside another, two calls of one function, one-letter date parts
+                XmlDocument messages = new XmlDocument();
+                messages.Load(Path.Combine(host.Dir, "data", "messages.xml"));
+                messages.SelectSingleNode("//message[type='infouser']/value").InnerText = "<?if(<user:_group_id>='1')?>Группа 1<?if(<user:_sex>='2')?>, ж<?else?>, м<?endif?><?else?>Другая<?endif?>; " +
+                    "len('<user:_nick>') len('<user:_city>'); strpos('<user:_name>', 'с') strpos('<user:_name>', 'й'); <timestamp:{d}>.<timestamp:{M}>";
+                messages.Save(Path.Combine(host.Dir, "data", "messages.xml"));
+                DateTime registered = new DateTime(1970, 1, 1).AddSeconds(long.Parse(User(222001, TypeInfo.RegTimestamp))).ToLocalTime();
+                host.Say(A, "!инфо 1");
+                Assert.Equal("Группа 1, м; 7 4;26; " + registered.Day + "." + registered.Month, host.Reply(A, "Группа"));
                 host.Say(A, "!инфо 7");
                 host.Reply(A, "Такого пользователя нет.");
                 host.Say(A, "!абв");
@@ -164,6 +177,15 @@ namespace ICQChatManager.Tests
                 host.Reply(B, "Вася удалён из вашего игнор-листа.");
                 host.Say(A, "!лс 2");
                 host.Reply(A, "Введите текст личного сообщения:");
+
+                // an ID that is part of another listed ID: only the removed one goes
+                foreach (string[] list in new[] { new[] { "11,1,5", "11,5" }, new[] { "5,12,1", "5,12" } })
+                {
+                    Users.Set.Operation(Users.Set.TypeId.Uin, 222002, Users.Set.TypeInfo.IgnorePm, list[0]);
+                    host.Say(B, "!снятьигнор 1");
+                    host.Reply(B, "Вася удалён из вашего игнор-листа.");
+                    Assert.Equal(list[1], User(222002, TypeInfo.IgnorePm));
+                }
             }
         }
 

@@ -211,6 +211,14 @@ namespace ICQChatManager.Tests
                 Assert.Contains("<xstatus>12</xstatus>", host.Xml("settings.xml"));
                 Assert.Contains("<xstatustext>Слушаю музыку</xstatustext>", host.Xml("settings.xml"));
                 Assert.Equal(ICQLibrary_NET.ICQ.ICQXStatus.listen_to_the_music, host.Form.xstatus);
+                // a draw event without an item (index -1) falls back to the list's text
+                ChatHost.Ui(() =>
+                {
+                    using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(100, 30))
+                    using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap))
+                        typeof(IconListBox).GetMethod("OnDrawItem", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(dialog.iconListBox1,
+                            new object[] { new DrawItemEventArgs(graphics, dialog.iconListBox1.Font, new System.Drawing.Rectangle(0, 0, 100, 26), -1, DrawItemState.Focus) });
+                });
             }
         }
 

@@ -27,7 +27,7 @@ public class IconListBox : ListBox
     protected override void OnDrawItem(DrawItemEventArgs e)
     {
         Rectangle r = e.Bounds;
-        IconListBoxItem item = (IconListBoxItem)Items[e.Index];
+        IconListBoxItem item = (e.Index != -1) ? (IconListBoxItem)Items[e.Index] : null;
 
         // Draw background
         Brush myBrush = new SolidBrush(SystemColors.Window);

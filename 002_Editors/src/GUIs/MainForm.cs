@@ -1831,13 +1831,13 @@ namespace ICQChat_Manager
 																{
 																	if (i_id == userinfo[TypeInfo.IgnorePm].Split(new String[] { "," }, StringSplitOptions.None).Length - 1)
 																	{
-																		Users.Set.Operation(Users.Set.TypeId.Uin, uin, Users.Set.TypeInfo.IgnorePm, userinfo[TypeInfo.IgnorePm]
-																		                    .Replace("," + _text, null));
+																		Users.Set.Operation(Users.Set.TypeId.Uin, uin, Users.Set.TypeInfo.IgnorePm,
+																		                    Regex.Replace(userinfo[TypeInfo.IgnorePm], "," + _text + "$", ""));
 																	}
 																	else
 																	{
-																		Users.Set.Operation(Users.Set.TypeId.Uin, uin, Users.Set.TypeInfo.IgnorePm, userinfo[TypeInfo.IgnorePm]
-																		                    .Replace(_text + ",", null));
+																		Users.Set.Operation(Users.Set.TypeId.Uin, uin, Users.Set.TypeInfo.IgnorePm,
+																		                    Regex.Replace(userinfo[TypeInfo.IgnorePm], "(^|,)" + _text + ",", "$1"));
 																	}
 																	
 																	SendMessage(uin, operatorif(messages["deleteignorepm"]

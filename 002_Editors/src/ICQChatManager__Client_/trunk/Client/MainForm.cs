@@ -306,22 +306,23 @@ namespace ICQChat_Manager
         public string operatorif(string line)
         {
             #region Условие проверки значения
-            Match match_strpos = new Regex(@"(<\?)?\s*strpos\s*\(\s*(?<start_char_1>['""])?(?<input>.*)['""]?\s*,\s*(?<start_char_2>['""])?(?<value>.*)['""]?\s*\)\s*(\?>)?").Match(line);
-            Match match_substr = new Regex(@"substr\s*\(\s*(?<start_char>['""])?(?<value>.*)['""]?\s*,\s*(?<start>.*)\s*,\s*(?<lenght>.*)\s*\)").Match(line);
-            Match match_len = new Regex(@"len\s*\(\s*(?<start_char>['""])?(?<value>.*)['""]?\s*\)").Match(line);
+            Match match_strpos = new Regex(@"(<\?)?\s*strpos\s*\(\s*(?<start_char_1>['""])?(?<input>(?(start_char_1).*?['""]|.*?))['""]?\s*,\s*(?<start_char_2>['""])?(?<value>(?(start_char_2).*?['""]|.*?))['""]?\s*\)\s*(\?>)?").Match(line);
+            Match match_substr = new Regex(@"substr\s*\(\s*(?<start_char>['""])?(?<value>(?(start_char).*?['""]|.*?))['""]?\s*,\s*(?<start>.*?)\s*,\s*(?<lenght>.*?)\s*\)").Match(line);
+            Match match_len = new Regex(@"len\s*\(\s*(?<start_char>['""])?(?<value>(?(start_char).*?['""]|.*?))['""]?\s*\)").Match(line);
             Random random = new Random();
             while(line.Contains("<?if(") && line.Contains("<?endif?>"))
             {
                 string replacesymbol = Convert.ToString(random.Next(99999));
                 int pos = line.LastIndexOf("<?if(");
                 line = line.Remove(pos, "<?if(".Length).Insert(pos, "<?if_"+replacesymbol+"(");
-                int pos2 = line.LastIndexOf("<?endif?>");
+                int pos2 = line.IndexOf("<?endif?>", pos);
+                if (pos2 == -1) break;
                 line = line.Remove(pos2, "<?endif?>".Length).Insert(pos2, "<?endif_" + replacesymbol + "?>");
-                if (line.LastIndexOf("<?if_" + replacesymbol + "(") < line.LastIndexOf("<?else?>"))
+                if (line.LastIndexOf("<?if_" + replacesymbol + "(") < line.IndexOf("<?else?>", pos))
                 {
-                    if (line.LastIndexOf("<?else?>") < line.LastIndexOf("<?endif_" + replacesymbol + "?>"))
+                    if (line.IndexOf("<?else?>", pos) < line.LastIndexOf("<?endif_" + replacesymbol + "?>"))
                     {
-                        int pos3 = line.LastIndexOf("<?else?>");
+                        int pos3 = line.IndexOf("<?else?>", pos);
                         line = line.Remove(pos3, "<?else?>".Length).Insert(pos3, "<?else_" + replacesymbol + "?>");
                     }
                 }
@@ -364,11 +365,11 @@ namespace ICQChat_Manager
                     }
                     if (input.Contains(value))
                     {
-                        line = Regex.Replace(line, @"(<\?)?\s*strpos\s*\(\s*(?<start_char_1>['""])?(?<input>.*)['""]?\s*,\s*(?<start_char_2>['""])?(?<value>.*)['""]?\s*\)\s*(\?>)?", Convert.ToString(input.IndexOf(value)));
+                        line = line.Replace(match_strpos.Value, Convert.ToString(input.IndexOf(value)));
                     }
                     else
                     {
-                        line = Regex.Replace(line, @"(<\?)?\s*strpos\s*\(\s*(?<start_char_1>['""])?(?<input>.*)['""]?\s*,\s*(?<start_char_2>['""])?(?<value>.*)['""]?\s*\)\s*(\?>)?", "-1");
+                        line = line.Replace(match_strpos.Value, "-1");
                     }
                 }
                 if (match_substr.Success)
@@ -393,16 +394,16 @@ namespace ICQChat_Manager
                     {
                         if (Convert.ToInt64(match_substr.Groups["start"].Value) <= value.Length && Convert.ToInt64(match_substr.Groups["start"].Value) + Convert.ToInt64(match_substr.Groups["lenght"].Value) <= value.Length)
                         {
-                            line = Regex.Replace(line, @"substr\s*\(\s*(?<start_char>['""])?(?<value>.*)['""]?\s*,\s*(?<start>.*)\s*,\s*(?<lenght>.*)\s*\)", value.Substring(Convert.ToInt32(match_substr.Groups["start"].Value), Convert.ToInt32(match_substr.Groups["lenght"].Value)));
+                            line = line.Replace(match_substr.Value, value.Substring(Convert.ToInt32(match_substr.Groups["start"].Value), Convert.ToInt32(match_substr.Groups["lenght"].Value)));
                         }
                         else
                         {
-                            line = Regex.Replace(line, @"substr\s*\(\s*(?<start_char>['""])?(?<value>.*)['""]?\s*,\s*(?<start>.*)\s*,\s*(?<lenght>.*)\s*\)", value);
+                            line = line.Replace(match_substr.Value, value);
                         }
                     }
                     else
                     {
-                        line = Regex.Replace(line, @"substr\s*\(\s*(?<start_char>['""])?(?<value>.*)['""]?\s*,\s*(?<start>.*)\s*,\s*(?<lenght>.*)\s*\)", "");
+                        line = line.Replace(match_substr.Value, "");
                     }
                 }
                 if (match_len.Success)
@@ -423,19 +424,19 @@ namespace ICQChat_Manager
                     {
                         value = match_len.Groups["value"].Value;
                     }
-                    line = Regex.Replace(line, @"len\s*\(\s*(?<start_char>['""])?(?<value>.*)['""]?\s*\)", Convert.ToString(value.Length));
+                    line = line.Replace(match_len.Value, Convert.ToString(value.Length));
                 }
-                match_strpos = match_strpos.NextMatch();
-                match_substr = match_substr.NextMatch();
-                match_len = match_len.NextMatch();
+                match_strpos = new Regex(@"(<\?)?\s*strpos\s*\(\s*(?<start_char_1>['""])?(?<input>(?(start_char_1).*?['""]|.*?))['""]?\s*,\s*(?<start_char_2>['""])?(?<value>(?(start_char_2).*?['""]|.*?))['""]?\s*\)\s*(\?>)?").Match(line);
+                match_substr = new Regex(@"substr\s*\(\s*(?<start_char>['""])?(?<value>(?(start_char).*?['""]|.*?))['""]?\s*,\s*(?<start>.*?)\s*,\s*(?<lenght>.*?)\s*\)").Match(line);
+                match_len = new Regex(@"len\s*\(\s*(?<start_char>['""])?(?<value>(?(start_char).*?['""]|.*?))['""]?\s*\)").Match(line);
             }
             #endregion
             #region Условие True/False (!)
             Match matches;
             do
             {
-                string key = new Regex(@"(?s)<\?if_(?<key>.*?)\((?<data>.*)\)\?>").Match(line).Groups["key"].Value;
-                string regex = @"(?s)<\?if_" + key + @"\((?<data>.*)\)\?>(?<true>.*)<\?else_" + key + @"\?>(?<false>.*)<\?endif_" + key + @"\?>";
+                string key = new Regex(@"(?s)<\?else_(?<key>.*?)\?>").Match(line).Groups["key"].Value;
+                string regex = @"(?s)<\?if_" + key + @"\((?<data>.*?)\)\?>(?<true>.*)<\?else_" + key + @"\?>(?<false>.*)<\?endif_" + key + @"\?>";
                 matches = new Regex(regex).Match(line);
                 if (matches.Success)
                 {
@@ -513,7 +514,7 @@ namespace ICQChat_Manager
             do
             {
                 string key = new Regex(@"(?s)<\?if_(?<key>.*?)\((?<data>.*)\)\?>").Match(line).Groups["key"].Value;
-                string regex = @"(?s)<\?if_" + key + @"\((?<data>.*)\)\?>(?<true>.*)<\?endif_" + key + @"\?>";
+                string regex = @"(?s)<\?if_" + key + @"\((?<data>.*?)\)\?>(?<true>.*)<\?endif_" + key + @"\?>";
                 matches = new Regex(regex).Match(line);
                 if (matches.Success)
                 {
