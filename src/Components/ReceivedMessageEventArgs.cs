@@ -3,7 +3,7 @@ using System;
 namespace Components
 {
     public delegate bool ReceivedMessageEventHandler(object sender,
-            ReceivedMessageEventArgs ReceivedMessageEventArgsArgs);
+            ReceivedMessageEventArgs ReceivedMessageEventArgs);
 
     public class ReceivedMessageEventArgs : EventArgs
     {

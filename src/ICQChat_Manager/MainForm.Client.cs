@@ -36,8 +36,8 @@ namespace ICQChat_Manager
                             yield return type.Name;
                         }
         }
-        #region BaseDate
-        private void RefreshAndFixBaseDate()
+        #region Database
+        private void RefreshAndFixDatabase()
         {
             try
             {
@@ -740,8 +740,8 @@ namespace ICQChat_Manager
                 BeginInvoke(new ErrDelegate(icq_onError), message);
                 return;
             }
-            if (Error.IsAlive)
-                Error.Abort();
+            if (errorThread.IsAlive)
+                errorThread.Abort();
             this.Text = "ICQChat Manager [Не в сети]";
             подключитьсяToolStripMenuItem.Enabled = true;
             отключитьсяToolStripMenuItem.Enabled = false;
@@ -754,12 +754,12 @@ namespace ICQChat_Manager
             options.radioButton1.Checked = false;
             options.radioButton2.Checked = false;
             options.checkBox11.Checked = false;
-            Error = new Thread(delegate()
+            errorThread = new Thread(delegate()
             {
                 threaderror(message);
             });
-            Error.Name = "ICQ Error";
-            Error.Start();
+            errorThread.Name = "ICQ Error";
+            errorThread.Start();
 
             if (DisconnectedEvent != null)
                 DisconnectedEvent(this, null);

@@ -61,7 +61,7 @@ namespace ICQChat_Manager
             this.подключитьсяToolStripMenuItem = MenuItem("Подключиться", this.подключитьсяToolStripMenuItem_Click);
             this.отключитьсяToolStripMenuItem = MenuItem("Отключиться", this.отключитьсяToolStripMenuItem_Click);
             this.отключитьсяToolStripMenuItem.Enabled = false;
-            this.выходToolStripMenuItem = MenuItem("Выход", this.выходToolStripMenuItem1_Click);
+            this.выходToolStripMenuItem = MenuItem("Выход", this.выходToolStripMenuItem_Click);
             this.общиеToolStripMenuItem = MenuItem("Общие", null);
             this.общиеToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] {
             this.настройкиToolStripMenuItem,
@@ -107,9 +107,9 @@ namespace ICQChat_Manager
             // 
             // Функции
             // 
-            this.логToolStripMenuItem = MenuItem("Лог", this.логToolStripMenuItem1_Click);
-            this.отправкаСообщенияToolStripMenuItem = MenuItem("Отправка сообщения", this.отправитьToolStripMenuItem_Click);
-            this.xMLЗапросToolStripMenuItem = MenuItem("XML запрос", this.запросToolStripMenuItem_Click);
+            this.логToolStripMenuItem = MenuItem("Лог", this.логToolStripMenuItem_Click);
+            this.отправкаСообщенияToolStripMenuItem = MenuItem("Отправка сообщения", this.отправкаСообщенияToolStripMenuItem_Click);
+            this.xMLЗапросToolStripMenuItem = MenuItem("XML запрос", this.xMLЗапросToolStripMenuItem_Click);
             this.допСтатусToolStripMenuItem = MenuItem("Доп. статус", this.допСтатусToolStripMenuItem_Click);
             this.допСтатусToolStripMenuItem.Enabled = false;
             this.плагиныToolStripMenuItem = MenuItem("Плагины", this.плагиныToolStripMenuItem_Click);
@@ -125,14 +125,14 @@ namespace ICQChat_Manager
             // 
             // Редакторы
             // 
-            this.редакторToolStripMenuItem = MenuItem("Редактор сообщений", this.редакторToolStripMenuItem_Click);
+            this.редакторСообщенийToolStripMenuItem = MenuItem("Редактор сообщений", this.редакторСообщенийToolStripMenuItem_Click);
             this.редакторПользователейToolStripMenuItem = MenuItem("Редактор пользователей", this.редакторПользователейToolStripMenuItem_Click);
             this.редакторКомнатToolStripMenuItem = MenuItem("Редактор комнат", this.редакторКомнатToolStripMenuItem_Click);
             this.редакторГруппToolStripMenuItem = MenuItem("Редактор групп", this.редакторГруппToolStripMenuItem_Click);
             this.редакторКомандToolStripMenuItem = MenuItem("Редактор команд", this.редакторКомандToolStripMenuItem_Click);
             this.редакторыToolStripMenuItem = MenuItem("Редакторы", null);
             this.редакторыToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] {
-            this.редакторToolStripMenuItem,
+            this.редакторСообщенийToolStripMenuItem,
             this.редакторПользователейToolStripMenuItem,
             this.редакторКомнатToolStripMenuItem,
             this.редакторГруппToolStripMenuItem,
@@ -140,7 +140,7 @@ namespace ICQChat_Manager
             // 
             // Справка
             // 
-            this.оПрограммеToolStripMenuItem = MenuItem("О программе", this.оПрограммеToolStripMenuItem1_Click);
+            this.оПрограммеToolStripMenuItem = MenuItem("О программе", this.оПрограммеToolStripMenuItem_Click);
             this.справкаToolStripMenuItem = MenuItem("Справка", null);
             this.справкаToolStripMenuItem.DropDownItems.Add(this.оПрограммеToolStripMenuItem);
             // 
@@ -170,7 +170,7 @@ namespace ICQChat_Manager
             this.подключитьсяToolStripMenuItem1 = MenuItem("Подключиться", this.подключитьсяToolStripMenuItem_Click);
             this.отключитьсяToolStripMenuItem1 = MenuItem("Отключиться", this.отключитьсяToolStripMenuItem_Click);
             this.отключитьсяToolStripMenuItem1.Enabled = false;
-            this.выходToolStripMenuItem1 = MenuItem("Выход", this.выходToolStripMenuItem1_Click_1);
+            this.выходToolStripMenuItem1 = MenuItem("Выход", this.выходToolStripMenuItem1_Click);
             this.contextMenuStrip1.Items.AddRange(new ToolStripItem[] {
             this.показатьОкноToolStripMenuItem,
             this.скрытьОкноToolStripMenuItem,
@@ -215,7 +215,7 @@ namespace ICQChat_Manager
             this.Name = "MainForm";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "ICQChat Manager";
-            this.FormClosing += new FormClosingEventHandler(this.Form1_FormClosing);
+            this.FormClosing += new FormClosingEventHandler(this.MainForm_FormClosing);
         }
     }
 }

@@ -72,10 +72,10 @@ namespace ICQChat_Manager
                 XmlNodeList nodes = xDoc.GetElementsByTagName("general");
                 foreach (XmlNode node in nodes)
                 {
-                    string[] adm = node["admins"].InnerText.Split(',');
-                    foreach (string admins in adm)
+                    string[] admins = node["admins"].InnerText.Split(',');
+                    foreach (string adminUin in admins)
                     {
-                        if (admins == uin)
+                        if (adminUin == uin)
                         {
                             admin = true;
                         }
@@ -90,28 +90,28 @@ namespace ICQChat_Manager
                     FileStream fRd = new FileStream(".\\data\\antimate.xml", FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
                     xDoc.Load(fRd);
                     fRd.Close();
-                    XmlNodeList nodess = xDoc.GetElementsByTagName("mate");
-                    foreach (XmlNode node in nodess)
+                    XmlNodeList mateNodes = xDoc.GetElementsByTagName("mate");
+                    foreach (XmlNode node in mateNodes)
                     {
                         message = Regex.Replace(message, node["value"].InnerText, anchar, RegexOptions.IgnoreCase | RegexOptions.Singleline);
                     }
                     fRd.Close();
                 }
-                long a = (Int64)(DateTime.UtcNow - new DateTime(1970, 01, 01)).TotalSeconds;
+                long now = (Int64)(DateTime.UtcNow - new DateTime(1970, 01, 01)).TotalSeconds;
                 if (antiflood && ((Dictionary<long, LDictionary<string, string>>)Online).ContainsKey(Convert.ToInt64(uin)) && Online[Convert.ToInt64(uin)]["room"] != "")
                 {
-                    if ((a - Convert.ToInt64(Online[Convert.ToInt64(uin)]["flood_unixtime"])) < (timeantiflood))
+                    if ((now - Convert.ToInt64(Online[Convert.ToInt64(uin)]["flood_unixtime"])) < (timeantiflood))
                     {
-                        if (a - Convert.ToInt64(Online[Convert.ToInt64(uin)]["flood_timesend"]) > timeantiflood + 5)
+                        if (now - Convert.ToInt64(Online[Convert.ToInt64(uin)]["flood_timesend"]) > timeantiflood + 5)
                         {
-                            SendMessage(Convert.ToInt64(uin), "Ваше сообщение проигнорировано." + Environment.NewLine + "Не посылайте сообщения чаще " + Convert.ToString(timeantiflood) + " сек. Следующее сообщение вы сможете послать через " + Convert.ToString((timeantiflood) - ((a - Convert.ToInt64(Online[Convert.ToInt64(uin)]["flood_unixtime"])))) + " сек.");
-                            Online[Convert.ToInt64(uin)]["flood_timesend"] = Convert.ToString(a);
+                            SendMessage(Convert.ToInt64(uin), "Ваше сообщение проигнорировано." + Environment.NewLine + "Не посылайте сообщения чаще " + Convert.ToString(timeantiflood) + " сек. Следующее сообщение вы сможете послать через " + Convert.ToString((timeantiflood) - ((now - Convert.ToInt64(Online[Convert.ToInt64(uin)]["flood_unixtime"])))) + " сек.");
+                            Online[Convert.ToInt64(uin)]["flood_timesend"] = Convert.ToString(now);
                         }
                         return;
                     }
                     else
                     {
-                        Online[Convert.ToInt64(uin)]["flood_unixtime"] = Convert.ToString(a);
+                        Online[Convert.ToInt64(uin)]["flood_unixtime"] = Convert.ToString(now);
                     }
                 }
                 Thread showmessage = new Thread(delegate()
@@ -140,16 +140,16 @@ namespace ICQChat_Manager
             }
             Messages.Add(uin, text);
         }
-        private void логToolStripMenuItem1_Click(object sender, EventArgs e)
+        private void логToolStripMenuItem_Click(object sender, EventArgs e)
         {
             Log.MdiParent = this;
             Log.Show();
         }
-        private void выходToolStripMenuItem1_Click(object sender, EventArgs e)
+        private void выходToolStripMenuItem_Click(object sender, EventArgs e)
         {
             Close();
         }
-        private void оПрограммеToolStripMenuItem1_Click(object sender, EventArgs e)
+        private void оПрограммеToolStripMenuItem_Click(object sender, EventArgs e)
         {
             About.ShowDialog();
         }
@@ -179,15 +179,15 @@ namespace ICQChat_Manager
                 }
             }
         }
-        private void отправитьToolStripMenuItem_Click(object sender, EventArgs e)
+        private void отправкаСообщенияToolStripMenuItem_Click(object sender, EventArgs e)
         {
             FormSendMessage.MdiParent = this;
             FormSendMessage.Show();
         }
-        private void запросToolStripMenuItem_Click(object sender, EventArgs e)
+        private void xMLЗапросToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            form4.MdiParent = this;
-            form4.Show();
+            queryForm.MdiParent = this;
+            queryForm.Show();
         }
         private void настройкиToolStripMenuItem_Click(object sender, EventArgs e)
         {
@@ -285,7 +285,7 @@ namespace ICQChat_Manager
 			}
             options.ShowDialog();
         }
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (e.CloseReason == CloseReason.UserClosing)
             {
@@ -297,11 +297,11 @@ namespace ICQChat_Manager
                         return;
                     }
                 }
-                else if (Error != null)
+                else if (errorThread != null)
                 {
-                    if (Error.IsAlive)
+                    if (errorThread.IsAlive)
                     {
-                        Error.Abort();
+                        errorThread.Abort();
                     }
                 }
             }

@@ -15,7 +15,7 @@ namespace ICQChat_Manager {
 
         #region Events
 
-        private void выходToolStripMenuItem1_Click_1(object sender, EventArgs e) {
+        private void выходToolStripMenuItem1_Click(object sender, EventArgs e) {
             Close();
         }
 
@@ -593,7 +593,7 @@ namespace ICQChat_Manager {
             Status_update();
         }
 
-        private void редакторToolStripMenuItem_Click(object sender, EventArgs e) {
+        private void редакторСообщенийToolStripMenuItem_Click(object sender, EventArgs e) {
             messageEditor.MdiParent = this;
             XmlDocument xmldoc = new XmlDocument();
             FileStream filestream = new FileStream(@".\data\messages.xml", FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);

@@ -6,7 +6,7 @@ namespace ICQChat_Manager
 {
     public class MessageSend : Form
     {
-        public MainForm form1;
+        public MainForm mainForm;
         private Label label1;
         private Label label2;
         private NumericUpDown numericUpDown1;
@@ -21,7 +21,7 @@ namespace ICQChat_Manager
         private void button1_Click(object sender, EventArgs e)
         {
             if (textBox1.Text == "") return;
-            form1.SendMessage(Convert.ToInt64(numericUpDown1.Value), textBox1.Text);
+            mainForm.SendMessage(Convert.ToInt64(numericUpDown1.Value), textBox1.Text);
             textBox1.Clear();
         }
 

@@ -8,7 +8,7 @@ namespace ICQChat_Manager
 {
     public class Options : Form
     {
-        public MainForm form1;
+        public MainForm mainForm;
         public NumericUpDown numericUpDown1;
         public NumericUpDown numericUpDown2;
         public NumericUpDown numericUpDown3;

@@ -8,7 +8,7 @@ namespace ICQChat_Manager
 {
     public class SetXStatusForm : Form
     {
-        public MainForm form1;
+        public MainForm mainForm;
         public IconListBox iconListBox1;
         public TextBox textBox1;
         private ImageList imageList1;
@@ -29,14 +29,14 @@ namespace ICQChat_Manager
 
         private void button1_Click(object sender, EventArgs e)
         {
-            form1.xstatusid = Math.Max(0, iconListBox1.SelectedIndex);
-            form1.xstatus = (ICQ.ICQXStatus)form1.xstatusid;
-            form1.xstatustext = textBox1.Text;
-            form1.SetXStatus(form1.xstatus, form1.xstatustext);
+            mainForm.xstatusid = Math.Max(0, iconListBox1.SelectedIndex);
+            mainForm.xstatus = (ICQ.ICQXStatus)mainForm.xstatusid;
+            mainForm.xstatustext = textBox1.Text;
+            mainForm.SetXStatus(mainForm.xstatus, mainForm.xstatustext);
             XmlDocument xDoc = new XmlDocument();
             xDoc.Load(".\\settings.xml");
-            xDoc.SelectSingleNode("//xstatus").InnerText = Convert.ToString(form1.xstatusid);
-            xDoc.SelectSingleNode("//xstatustext").InnerText = form1.xstatustext;
+            xDoc.SelectSingleNode("//xstatus").InnerText = Convert.ToString(mainForm.xstatusid);
+            xDoc.SelectSingleNode("//xstatustext").InnerText = mainForm.xstatustext;
             xDoc.Save(".\\settings.xml");
             Close();
         }

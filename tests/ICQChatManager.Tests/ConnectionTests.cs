@@ -23,7 +23,7 @@ namespace ICQChatManager.Tests
                 host.Reply("222333", "Вы не зарегистрированы");
 
                 MessageSend send = host.Get<MessageSend>("FormSendMessage");
-                host.Call("отправитьToolStripMenuItem_Click");
+                host.Call("отправкаСообщенияToolStripMenuItem_Click");
                 ChatHost.Ui(() =>
                 {
                     ChatHost.Control<NumericUpDown>(send, "numericUpDown1").Value = 222333;
@@ -103,7 +103,7 @@ namespace ICQChatManager.Tests
                 Assert.True(ChatHost.Ui(() => host.Form.Visible));
 
                 host.Connect();
-                host.Begin("выходToolStripMenuItem1_Click_1");
+                host.Begin("выходToolStripMenuItem1_Click");
                 Form question = ChatHost.WaitMessageBox();
                 ChatHost.Ui(() => question.DialogResult = DialogResult.No);
                 ChatHost.Settle();

@@ -80,13 +80,13 @@ namespace ICQChatManager.Tests
         {
             using (ChatHost host = new ChatHost())
             {
-                DataGridView grid = Open(host, "редакторToolStripMenuItem_Click", "messageEditor");
+                DataGridView grid = Open(host, "редакторСообщенийToolStripMenuItem_Click", "messageEditor");
                 int rows = ChatHost.Ui(() => grid.Rows.Count);
                 ChatHost.Ui(() => Row(grid, 0, "logoutok").Cells[1].Value = "Пока!<line:new>Заходите");
                 Close(host, "messageEditor");
                 Assert.Contains("<value>Пока!" + Environment.NewLine + "Заходите</value>", host.Xml("data/messages.xml"));
 
-                grid = Open(host, "редакторToolStripMenuItem_Click", "messageEditor");
+                grid = Open(host, "редакторСообщенийToolStripMenuItem_Click", "messageEditor");
                 Assert.Equal(rows, ChatHost.Ui(() => grid.Rows.Count));
                 Assert.Equal("Пока!<line:new>Заходите", ChatHost.Ui(() => Row(grid, 0, "logoutok").Cells[1].Value));
             }
@@ -171,8 +171,8 @@ namespace ICQChatManager.Tests
         {
             using (ChatHost host = new ChatHost())
             {
-                Form query = host.Get<Form>("form4");
-                host.Call("запросToolStripMenuItem_Click");
+                Form query = host.Get<Form>("queryForm");
+                host.Call("xMLЗапросToolStripMenuItem_Click");
                 Assert.Contains(".\\data\\rooms.xml", ChatHost.Ui(() => ChatHost.Control<ComboBox>(query, "comboBox1").Items.Cast<string>().ToArray()));
                 ChatHost.Ui(() =>
                 {
@@ -228,7 +228,7 @@ namespace ICQChatManager.Tests
             using (ChatHost host = new ChatHost())
             {
                 Form about = host.Get<Form>("About");
-                host.Begin("оПрограммеToolStripMenuItem1_Click");
+                host.Begin("оПрограммеToolStripMenuItem_Click");
                 ChatHost.WaitFor(() => ChatHost.Ui(() => about.Visible));
                 Assert.Contains("Версия 1.3", ChatHost.Ui(() => ChatHost.Control<Label>(about, "label1").Text));
                 ChatHost.Ui(() => ChatHost.Control<Button>(about, "button1").PerformClick());
