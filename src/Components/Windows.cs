@@ -14,12 +14,12 @@ namespace Components
             Windows.InputType type, Bitmap image, string label = null)
         {
             InputBox dlg = new InputBox();
-            dlg.Input_Add(((int)type));
+            dlg.Input_Add((int)type);
             dlg.Text += " [" + title + "]";
             dlg.label2.Text = ((label != null) ? label : dlg.label2.Text);
             if (image != null)
             {
-                ((System.Windows.Forms.PictureBox)dlg.pictureBox1).Image = image;
+                dlg.pictureBox1.Image = image;
             }
             dlg.ShowDialog();
             return dlg._return;
@@ -32,7 +32,7 @@ namespace Components
             dlg.label2.Text = ((label != null) ? label : dlg.label2.Text);
             if (image != null)
             {
-                ((System.Windows.Forms.PictureBox)dlg.pictureBox1).Image = image;
+                dlg.pictureBox1.Image = image;
             }
             dlg.ShowDialog();
             return dlg._return;

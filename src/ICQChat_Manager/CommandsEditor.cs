@@ -6,7 +6,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using ICQLibrary_NET;
-using ICQChat_Manager;
 namespace ICQChat_Manager
 {
     public class CommandsEditor : Form
@@ -66,7 +65,7 @@ namespace ICQChat_Manager
                         parentNode.AppendChild(childNode);
 
                         int helptype = 0;
-                        switch (((DataGridViewComboBoxCell)this.dataGridView1.Rows[i].Cells[3]).Value.ToString())
+                        switch (this.dataGridView1.Rows[i].Cells[3].Value.ToString())
                         {
                             case "- Не указано -":
                                 {

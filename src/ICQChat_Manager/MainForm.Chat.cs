@@ -25,7 +25,7 @@ namespace ICQChat_Manager
 	public partial class MainForm : Form, IResult
 	{
 		// ---------- Событие получения сообщения от клиента ---------- //
-		public void Message(Int64 uin, String text, Boolean _admin)
+		public void Message(Int64 uin, String text, Boolean admin)
 		{
 			Stopwatch stopw;
 
@@ -33,8 +33,6 @@ namespace ICQChat_Manager
 			{
 				stopw = new Stopwatch();
 				if (debug) { stopw.Start(); }
-				
-				Boolean admin = _admin;
 				
 				if ((text == "") || (text == null)) text = " ";
 				

@@ -98,7 +98,7 @@ namespace ICQChat_Manager
                     fRd.Close();
                 }
                 long now = (Int64)(DateTime.UtcNow - new DateTime(1970, 01, 01)).TotalSeconds;
-                if (antiflood && ((Dictionary<long, LDictionary<string, string>>)Online).ContainsKey(Convert.ToInt64(uin)) && Online[Convert.ToInt64(uin)]["room"] != "")
+                if (antiflood && Online.ContainsKey(Convert.ToInt64(uin)) && Online[Convert.ToInt64(uin)]["room"] != "")
                 {
                     if ((now - Convert.ToInt64(Online[Convert.ToInt64(uin)]["flood_unixtime"])) < (timeantiflood))
                     {

@@ -22,20 +22,19 @@ namespace ICQChat_Manager
 
         public long timeofday(long hour)
         {
-            long num = hour;
-            if (num >= 0L && num < 6L)
+            if (hour >= 0L && hour < 6L)
             {
                 return 1L;
             }
-            if (num >= 6L && num < 12L)
+            if (hour >= 6L && hour < 12L)
             {
                 return 2L;
             }
-            if (num >= 12L && num < 18L)
+            if (hour >= 12L && hour < 18L)
             {
                 return 3L;
             }
-            if (num >= 18L)
+            if (hour >= 18L)
             {
                 return 4L;
             }
@@ -44,20 +43,19 @@ namespace ICQChat_Manager
 
         public long season(long month)
         {
-            long num = month;
-            if (num == 12L || num <= 2L)
+            if (month == 12L || month <= 2L)
             {
                 return 1L;
             }
-            if (num >= 3L && num <= 5L)
+            if (month >= 3L && month <= 5L)
             {
                 return 2L;
             }
-            if (num >= 6L && num <= 8L)
+            if (month >= 6L && month <= 8L)
             {
                 return 3L;
             }
-            if (num >= 9L && num <= 11L)
+            if (month >= 9L && month <= 11L)
             {
                 return 4L;
             }
@@ -236,13 +234,12 @@ namespace ICQChat_Manager
                     Messages.Clear();
                     foreach (KeyValuePair<long, string> item in pending)
                     {
-                        KeyValuePair<long, string> data = item;
-                        new Thread(() => icq.SendMessage(Convert.ToString(data.Key), data.Value)).Start();
+                        new Thread(() => icq.SendMessage(Convert.ToString(item.Key), item.Value)).Start();
                         Invoke(new LogAddSendDelegate(logaddsend), new object[]
                         {
                             "Отправлено",
-                            Convert.ToString(data.Key),
-                            data.Value
+                            Convert.ToString(item.Key),
+                            item.Value
                         });
                         Thread.Sleep(timeout);
                     }

@@ -557,9 +557,9 @@ namespace ICQChat_Manager
                             if (iface != null)
                             {
                                 Interface.IPlugin pl = (Interface.IPlugin)Activator.CreateInstance(type);
-                                plugins.Add((object)pl.Name, pl);
+                                plugins.Add(pl.Name, pl);
                                 PluginsBox.dataGridView1.Rows.Add(new string[] { pl.Name, pl.Description, pl.Version, pl.Author });
-                                pl.Main((IResult)this);
+                                pl.Main(this);
                             }
                         }
                     }

@@ -29,7 +29,7 @@ using System.Security.Cryptography;
             Length = ICQ.BytesToUint16(INData, (UInt16)(start + 2));
 
             try {
-                Data = new byte[Length - 1 + 1];
+                Data = new byte[Length];
                 for (int ar = 0; ar <= Length - 1; ar++) Data[ar] = INData[(start + ar + 4)];
             }
             catch(Exception) {}
@@ -83,9 +83,7 @@ using System.Security.Cryptography;
             l.AddRange(ICQ.Uint16toBytes(Length));
             l.AddRange(Data);
 
-            byte[] ar = l.ToArray();
-            l = null;
-            return ar;
+            return l.ToArray();
 
         }
     }
