@@ -137,6 +137,7 @@ namespace ICQLibrary_NET {
         }
 
         private void Session() {
+            TcpClient bosClient = null;
             try {
                 string bos;
                 byte[] cookie;
@@ -159,7 +160,7 @@ namespace ICQLibrary_NET {
                     cookie = reply[6];
                 }
                 string[] address = bos.Split(':');
-                client = new TcpClient(address[0], address.Length > 1 ? Convert.ToInt32(address[1]) : Port);
+                client = bosClient = new TcpClient(address[0], address.Length > 1 ? Convert.ToInt32(address[1]) : Port);
                 stream = client.GetStream();
                 ReadFlap(stream);
                 List<byte> signon = new List<byte>(Uint32toBytes(1));
@@ -198,6 +199,7 @@ namespace ICQLibrary_NET {
             catch (Exception ex) {
                 bool online = keepAlive;
                 keepAlive = false;
+                if (bosClient != null) bosClient.Close();
                 if (closing) return;
                 if (onError != null) onError(online || ex is EndOfStreamException ? "Соединение разорвано" : ex.Message);
             }

@@ -32,7 +32,10 @@ using System.Security.Cryptography;
                 Data = new byte[Length];
                 for (int ar = 0; ar <= Length - 1; ar++) Data[ar] = INData[(start + ar + 4)];
             }
-            catch(Exception) {}
+            catch(Exception) {
+                Length = (UInt16)Math.Max(0, INData.Length - start - 4);
+                Array.Resize(ref Data, Length);
+            }
 
         }
 

@@ -59,6 +59,10 @@ namespace ICQChatManager.Tests
             icq.DisConnect();
             Assert.False(icq.KeepAlive);
             WaitPrinted("100100 не в сети");
+
+            // a TLV cut short by the end of its packet holds only the bytes that came
+            TLV cut = new TLV(new byte[] { 0, 1, 0, 5, 0xAA, 0xBB }, 0);
+            Assert.Equal(new byte[] { 0xAA, 0xBB }, cut.Data);
         }
 
         [Fact]
