@@ -128,8 +128,7 @@ public class ACListBox : ListBox
         e.Graphics.FillRectangle(myBrush, rect);
         myBrush.Dispose();
         // Draw selection?
-        if ((e.State == DrawItemState.Selected) ||
-            (e.State == (DrawItemState.Focus | DrawItemState.Selected)))
+        if ((e.State & DrawItemState.Selected) == DrawItemState.Selected)
         {
             // Gradient the background
             System.Drawing.Drawing2D.LinearGradientBrush gradient =
@@ -142,8 +141,8 @@ public class ACListBox : ListBox
                                 e.Bounds.Size.Width - (item.ImageIndex != -1 ? 20 : 0), 19));
             gradient.Dispose();
             // Draw a border
-            e.Graphics.DrawRectangle(new Pen(Color.FromArgb(233, 201, 113), 1),
-                new Rectangle((item.ImageIndex != -1 ? 20 : 0), rect.Top,
+            using (Pen border = new Pen(Color.FromArgb(233, 201, 113), 1))
+                e.Graphics.DrawRectangle(border, new Rectangle((item.ImageIndex != -1 ? 20 : 0), rect.Top,
                                 (item.ImageIndex != -1 ? rect.Size.Width - 21 : rect.Size.Width - 1), 18));
             _Y = rect.Top + (e.Index != 0 ? 2 : 0);
         }
@@ -156,13 +155,13 @@ public class ACListBox : ListBox
                 _myImageList.Draw(e.Graphics, rect.Left, rect.Top, item.ImageIndex);
                 // Draw the text next
                 e.Graphics.DrawString(item.Text, e.Font,
-                    new SolidBrush(System.Drawing.SystemColors.WindowText), rect.Left + isize.Width, rect.Top);
+                    System.Drawing.SystemBrushes.WindowText, rect.Left + isize.Width, rect.Top);
             }
             else
             {
                 // Draw the text next
                 e.Graphics.DrawString(item.Text, e.Font,
-                    new SolidBrush(System.Drawing.SystemColors.WindowText), rect.Left, rect.Top);
+                    System.Drawing.SystemBrushes.WindowText, rect.Left, rect.Top);
 
             }
         }
@@ -171,12 +170,12 @@ public class ACListBox : ListBox
             if (e.Index != -1)
             {
                 e.Graphics.DrawString(Items[e.Index].ToString(), e.Font,
-                    new SolidBrush(System.Drawing.SystemColors.WindowText), rect.Left, rect.Top);
+                    System.Drawing.SystemBrushes.WindowText, rect.Left, rect.Top);
             }
             else
             {
                 e.Graphics.DrawString(this.Text, e.Font,
-                    new SolidBrush(System.Drawing.SystemColors.WindowText), rect.Left, rect.Top);
+                    System.Drawing.SystemBrushes.WindowText, rect.Left, rect.Top);
             }
         }
         base.OnDrawItem(e);

@@ -37,8 +37,8 @@ public class IconListBox : ListBox
         // Draw the selection rectangle if the state is Selected.
         if ((e.State & DrawItemState.Selected) == DrawItemState.Selected)
         {
-            e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(214, 235, 255)), new Rectangle(r.Left, r.Top, e.Bounds.Size.Width, 26));
-            e.Graphics.DrawRectangle(new Pen(Color.FromArgb(51, 153, 255)), new Rectangle(r.Left, r.Top, (item.ImageIndex != -1) ? r.Size.Width - 1 : r.Size.Width - 1, 25));
+            using (Brush selection = new SolidBrush(Color.FromArgb(214, 235, 255))) e.Graphics.FillRectangle(selection, new Rectangle(r.Left, r.Top, e.Bounds.Size.Width, 26));
+            using (Pen border = new Pen(Color.FromArgb(51, 153, 255))) e.Graphics.DrawRectangle(border, new Rectangle(r.Left, r.Top, (item.ImageIndex != -1) ? r.Size.Width - 1 : r.Size.Width - 1, 25));
 
             _Y = r.Top + ((e.Index != 0) ? 2 : 0);
         }
@@ -50,18 +50,18 @@ public class IconListBox : ListBox
             {
                 // Draw the image first, then the text
                 _myImageList.Draw(e.Graphics, r.Left + 5, r.Top + 5, item.ImageIndex);
-                e.Graphics.DrawString(item.Text, e.Font, new SolidBrush(SystemColors.WindowText), r.Left + sz.Width + 5, r.Top + 5);
+                e.Graphics.DrawString(item.Text, e.Font, SystemBrushes.WindowText, r.Left + sz.Width + 5, r.Top + 5);
             }
             else
             {
-                e.Graphics.DrawString(item.Text, e.Font, new SolidBrush(SystemColors.WindowText), r.Left, r.Top);
+                e.Graphics.DrawString(item.Text, e.Font, SystemBrushes.WindowText, r.Left, r.Top);
             }
         }
         catch
         {
             if (e.Index != -1)
-                e.Graphics.DrawString(Items[e.Index].ToString(), e.Font, new SolidBrush(SystemColors.WindowText), r.Left, r.Top);
-            else e.Graphics.DrawString(this.Text, e.Font, new SolidBrush(SystemColors.WindowText), r.Left, r.Top);
+                e.Graphics.DrawString(Items[e.Index].ToString(), e.Font, SystemBrushes.WindowText, r.Left, r.Top);
+            else e.Graphics.DrawString(this.Text, e.Font, SystemBrushes.WindowText, r.Left, r.Top);
         }
         base.OnDrawItem(e);
 

@@ -561,7 +561,7 @@ namespace ICQChat_Manager
 									{
 										String _text = text.Replace(commands["help"][0].Split(',')[i] + " ", null);
 										if ((_text == "0") || (_text == "1") || (_text == "2") || (_text == "3") ||
-										    (_text == "4"))
+										    (_text == "4") || (_text == "5"))
 										{
 											String curmessage = null;
 											foreach (var one in commands)
@@ -1221,7 +1221,7 @@ namespace ICQChat_Manager
 													#region # Проверка ID группы #
 													if (!Regex.Match(_parse.Groups["group_id"].Value, "^(\\d+)*$").Success)
 													{
-														SendMessage(uin, messages["bad-idgroup"].Replace("<user:group", _parse.Groups["group_id"].Value));
+														SendMessage(uin, messages["bad-idgroup"].Replace("<user:group>", _parse.Groups["group_id"].Value));
 														break;
 													}
 													#endregion
@@ -2134,6 +2134,12 @@ namespace ICQChat_Manager
 												if (!Regex.Match(_text, "^(\\d+)*$").Success)
 												{
 													SendMessage(uin, messages["bad-idroom"].Replace("<room:id>", _text));
+													break;
+												}
+												
+												if (_text == general["autoroom"])
+												{
+													SendMessage(uin, "Комнату по умолчанию удалить нельзя.");
 													break;
 												}
 												

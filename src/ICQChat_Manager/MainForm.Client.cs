@@ -390,7 +390,7 @@ namespace ICQChat_Manager
                     {
                         value = match_substr.Groups["value"].Value;
                     }
-                    if (Regex.Match(match_substr.Groups["start"].Value, @"^(\d+)*$").Success && Regex.Match(match_substr.Groups["lenght"].Value, @"^(\d+)*$").Success)
+                    if (Regex.Match(match_substr.Groups["start"].Value, @"^(\d+)$").Success && Regex.Match(match_substr.Groups["lenght"].Value, @"^(\d+)$").Success)
                     {
                         if (Convert.ToInt64(match_substr.Groups["start"].Value) <= value.Length && Convert.ToInt64(match_substr.Groups["start"].Value) + Convert.ToInt64(match_substr.Groups["lenght"].Value) <= value.Length)
                         {

@@ -133,12 +133,15 @@ namespace ICQChat_Manager
 
         public void SendMessage(long uin, string text)
         {
-            if (Messages.ContainsKey(uin))
+            lock (Messages)
             {
-                Messages[uin] = Messages[uin] + Environment.NewLine + text;
-                return;
+                if (Messages.ContainsKey(uin))
+                {
+                    Messages[uin] = Messages[uin] + Environment.NewLine + text;
+                    return;
+                }
+                Messages.Add(uin, text);
             }
-            Messages.Add(uin, text);
         }
         private void логToolStripMenuItem_Click(object sender, EventArgs e)
         {

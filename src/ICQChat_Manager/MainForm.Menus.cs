@@ -230,8 +230,12 @@ namespace ICQChat_Manager
             {
                 ThreadStart sender_start = () =>
                 {
-                    Dictionary<long, string> pending = new Dictionary<long, string>(Messages);
-                    Messages.Clear();
+                    Dictionary<long, string> pending;
+                    lock (Messages)
+                    {
+                        pending = new Dictionary<long, string>(Messages);
+                        Messages.Clear();
+                    }
                     foreach (KeyValuePair<long, string> item in pending)
                     {
                         new Thread(() => icq.SendMessage(Convert.ToString(item.Key), item.Value)).Start();

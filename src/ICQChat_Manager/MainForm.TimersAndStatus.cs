@@ -201,7 +201,7 @@ namespace ICQChat_Manager {
                         if (Convert.ToInt64(Quiz[key]["time"]) >= Convert.ToInt64(settings["quiztime"])) {
                             
                             if (Quiz[key]["question"] == "") {
-                                int number = new Random().Next(xmlnodelist.Count);
+                                int number = random.Next(xmlnodelist.Count);
                                 Quiz[key]["id"] = xmldoc.GetElementsByTagName("id")[number].InnerText;
                                 Quiz[key]["question"] = xmldoc.GetElementsByTagName("question")[number].InnerText;
                                 Quiz[key]["answer"] = xmldoc.GetElementsByTagName("answer")[number].InnerText;
@@ -209,7 +209,7 @@ namespace ICQChat_Manager {
                                 Quiz[key]["bonus"] = settings["bonus"];
                                 Quiz[key]["time"] = "0";
 
-                                int rep = new Random().Next(Quiz[key]["answer"].Length);
+                                int rep = random.Next(Quiz[key]["answer"].Length);
                                 StringBuilder sb = new StringBuilder(Quiz[key]["prompt"]);
                                     sb[rep] = Convert.ToChar(Quiz[key]["answer"][rep].ToString());
                                     Quiz[key]["prompt"] = sb.ToString();
@@ -227,7 +227,6 @@ namespace ICQChat_Manager {
                                     }
                                 }
                             } else {
-                                Random random = new Random();
                                 int rand;
                                 if (Quiz[key]["prompt"].IndexOf('*') >= 0) {
                                     do {

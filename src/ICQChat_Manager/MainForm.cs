@@ -86,6 +86,7 @@ namespace ICQChat_Manager
         private CommandsEditor commandsEditor = new CommandsEditor();
         private SetXStatusForm setXstatusForm = new SetXStatusForm();
         private Dictionary<long, string> Messages = new Dictionary<long, string>();
+        private Random random = new Random();
         private string server = "login.icq.com";
         private int port = 5190;
         private int timeout = 200;
@@ -546,7 +547,7 @@ namespace ICQChat_Manager
         {
             if (Directory.Exists(".\\plugins"))
             {
-                foreach (string sDll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory + "plugins", "*.dll"))
+                foreach (string sDll in Directory.GetFiles(Path.GetFullPath("plugins"), "*.dll"))
                 {
                     try
                     {

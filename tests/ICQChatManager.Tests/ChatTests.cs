@@ -138,11 +138,11 @@ namespace ICQChatManager.Tests
                 string info = host.Reply(A, "Пользователь Василёк (ID 1)");
                 Assert.Contains("Имя: Василий\nПол: 1\nГород: Тула\nДеньги: 0\nСтатус: Скучаю", info.Replace("\r", ""));
 
-                // templates: a condition inside another, two calls of one function, one-letter date parts
+                // templates: a condition inside another, two calls of one function, a substr with an empty argument (gives nothing), one-letter date parts
                 XmlDocument messages = new XmlDocument();
                 messages.Load(Path.Combine(host.Dir, "data", "messages.xml"));
                 messages.SelectSingleNode("//message[type='infouser']/value").InnerText = "<?if(<user:_group_id>='1')?>Группа 1<?if(<user:_sex>='2')?>, ж<?else?>, м<?endif?><?else?>Другая<?endif?>; " +
-                    "len('<user:_nick>') len('<user:_city>'); strpos('<user:_name>', 'с') strpos('<user:_name>', 'й'); <timestamp:{d}>.<timestamp:{M}>";
+                    "len('<user:_nick>') len('<user:_city>'); strpos('<user:_name>', 'с') strpos('<user:_name>', 'й'); substr('<user:_nick>', 0, )<timestamp:{d}>.<timestamp:{M}>";
                 messages.Save(Path.Combine(host.Dir, "data", "messages.xml"));
                 DateTime registered = new DateTime(1970, 1, 1).AddSeconds(long.Parse(User(222001, TypeInfo.RegTimestamp))).ToLocalTime();
                 host.Say(A, "!инфо 1");
@@ -198,6 +198,11 @@ namespace ICQChatManager.Tests
                 Enter(host, B, "Петя", "1");
                 host.Say(B, "!кик 1");
                 host.Reply(B, "Доступ запрещён.");
+                host.Say(A, "!помощь 5");
+                Assert.Contains("!кик", host.Reply(A, "Администраторские:"));
+                File.WriteAllText(Path.Combine(host.Dir, "data", "messages.xml"), host.Xml("data/messages.xml").Replace("Неверный ID группы.", "Неверный ID группы &lt;user:group&gt;."));
+                host.Say(A, "!группа 2 x");
+                Assert.Equal("Неверный ID группы x.", host.Reply(A, "Неверный ID группы"));
 
                 host.Say(A, "!группа 2 2");
                 host.Reply(A, "Петя теперь в группе Администраторы.");
@@ -227,6 +232,9 @@ namespace ICQChatManager.Tests
                 host.Reply(A, "Комната Клуб удалена.");
                 host.Reply(B, "Комната Клуб удалена, вы перемещены");
                 Assert.DoesNotContain("<name>Клуб</name>", host.Xml("data/rooms.xml"));
+                host.Say(A, "!удалить 1");
+                host.Reply(A, "Комнату по умолчанию удалить нельзя.");
+                Assert.Contains("<name>Общая</name>", host.Xml("data/rooms.xml"));
 
                 host.Say(A, "!кик 2");
                 host.Reply(B, "Вас выкинули из чата.");

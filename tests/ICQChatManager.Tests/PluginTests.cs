@@ -24,51 +24,43 @@ namespace ICQChatManager.Tests
         [Fact]
         public void ExamplePluginIsListedAddsHelpAnswersItsCommandAndUsesItsMenuItem()
         {
-            string plugins = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugins");
-            Directory.CreateDirectory(plugins);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExamplePlugin.dll"), Path.Combine(plugins, "ExamplePlugin.dll"), true);
-            try
+            // plugins/ of the folder that the program starts in (its data folder), not of the test runner's folder
+            using (ChatHost host = new ChatHost(dir => File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExamplePlugin.dll"),
+                Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "plugins")).FullName, "ExamplePlugin.dll"))))
             {
-                using (ChatHost host = new ChatHost(dir => Directory.CreateDirectory(Path.Combine(dir, "plugins"))))
+                DataGridView grid = ChatHost.Control<DataGridView>(host.Get<Form>("PluginsBox"), "dataGridView1");
+                Assert.Equal("Эхо|Пример плагина: повторяет текст|1.0|ICQChat Manager",
+                    ChatHost.Ui(() => string.Join("|", grid.Rows[0].Cells.Cast<DataGridViewCell>().Select(c => c.Value))));
+                host.Begin("плагиныToolStripMenuItem_Click");
+                ChatHost.Ui(() => WaitDialog<ICQChat_Manager.Plugins>().Close());
+
+                host.Setting("antifloodactive", "0");
+                host.Connect();
+                host.Say("222001", "!рег Вася");
+                host.Reply("222001", "Вы зарегистрированы!");
+                host.Say("222001", "!вход");
+                host.Reply("222001", "Вы вошли в чат.");
+                host.Say("222001", "1");
+                host.Reply("222001", "Вы в комнате");
+                host.Say("222001", "2");
+                host.Reply("222001", "Ввод личной информации отменен");
+                host.Say("222001", "!помощь 2");
+                Assert.Contains("!эхо <текст> - повторить текст", host.Reply("222001", "Пользовательские:"));
+                host.Say("222001", "!эхо привет");
+                Assert.Equal("Эхо: привет", host.Reply("222001", "Эхо:"));
+
+                ToolStripItem item = ChatHost.Ui(() => host.Form.MainMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Пример плагина"));
+                ChatHost.UiBegin(() => item.PerformClick());
+                Form input = WaitDialog<InputBox>();
+                ChatHost.Ui(() =>
                 {
-                    DataGridView grid = ChatHost.Control<DataGridView>(host.Get<Form>("PluginsBox"), "dataGridView1");
-                    Assert.Equal("Эхо|Пример плагина: повторяет текст|1.0|ICQChat Manager",
-                        ChatHost.Ui(() => string.Join("|", grid.Rows[0].Cells.Cast<DataGridViewCell>().Select(c => c.Value))));
-                    host.Begin("плагиныToolStripMenuItem_Click");
-                    ChatHost.Ui(() => WaitDialog<ICQChat_Manager.Plugins>().Close());
-
-                    host.Setting("antifloodactive", "0");
-                    host.Connect();
-                    host.Say("222001", "!рег Вася");
-                    host.Reply("222001", "Вы зарегистрированы!");
-                    host.Say("222001", "!вход");
-                    host.Reply("222001", "Вы вошли в чат.");
-                    host.Say("222001", "1");
-                    host.Reply("222001", "Вы в комнате");
-                    host.Say("222001", "2");
-                    host.Reply("222001", "Ввод личной информации отменен");
-                    host.Say("222001", "!помощь 2");
-                    Assert.Contains("!эхо <текст> - повторить текст", host.Reply("222001", "Пользовательские:"));
-                    host.Say("222001", "!эхо привет");
-                    Assert.Equal("Эхо: привет", host.Reply("222001", "Эхо:"));
-
-                    ToolStripItem item = ChatHost.Ui(() => host.Form.MainMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Пример плагина"));
-                    ChatHost.UiBegin(() => item.PerformClick());
-                    Form input = WaitDialog<InputBox>();
-                    ChatHost.Ui(() =>
-                    {
-                        ChatHost.Control<TextBox>(input, "input").Text = "Повторяю: ";
-                        ChatHost.Control<Button>(input, "button1").PerformClick();
-                    });
-                    ChatHost.Settle();
-                    host.Say("222001", "!эхо снова");
-                    Assert.Equal("Повторяю: снова", host.Reply("222001", "Повторяю:"));
-                    Assert.DoesNotContain(host.Printed(), l => l.Contains("Такой команды нет"));
-                }
-            }
-            finally
-            {
-                Directory.Delete(plugins, true);
+                    ChatHost.Control<TextBox>(input, "input").Text = "Повторяю: ";
+                    ChatHost.Control<Button>(input, "button1").PerformClick();
+                });
+                ChatHost.Settle();
+                host.Say("222001", "!эхо снова");
+                Assert.Equal("Повторяю: снова", host.Reply("222001", "Повторяю:"));
+                Assert.DoesNotContain(host.Printed(), l => l.Contains("Такой команды нет"));
             }
         }
 
