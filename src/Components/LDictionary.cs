@@ -106,7 +106,7 @@ namespace Components
         public new void Add(TKey key, TValue value)
         {
             // event handler
-            if (AddEvent != null)
+            if (AddEvent != null && !ContainsKey(key))
                 AddEvent(this, new AddEventArgs(key, value));
             base.Add(key, value);
         }
@@ -115,7 +115,7 @@ namespace Components
         public new bool Remove(TKey key)
         {
             // event handler
-            if (RemoveEvent != null)
+            if (RemoveEvent != null && ContainsKey(key))
                 RemoveEvent(
                     this, new RemoveEventArgs(key));
             return base.Remove(key);

@@ -22,6 +22,7 @@ namespace Components
                 dlg.pictureBox1.Image = image;
             }
             dlg.ShowDialog();
+            dlg.Dispose();
             return dlg._return;
         }
 
@@ -35,6 +36,7 @@ namespace Components
                 dlg.pictureBox1.Image = image;
             }
             dlg.ShowDialog();
+            dlg.Dispose();
             return dlg._return;
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -83,6 +84,20 @@ namespace ICQChatManager.Tests
             ChatHost.Ui(() => ChatHost.Control<Button>(WaitDialog<Confirmation>(), "button2").PerformClick());
             ChatHost.WaitFor(() => no != null);
             Assert.Equal(new bool?[] { true, false }, new[] { yes, no });
+        }
+
+        [Fact]
+        public void LDictionaryTellsListenersOnlyOfKeysReallyAddedOrRemoved()
+        {
+            LDictionary<long, string> online = new LDictionary<long, string>();
+            List<string> heard = new List<string>();
+            online.AddEvent += (sender, e) => heard.Add("+" + e.Key);
+            online.RemoveEvent += (sender, e) => heard.Add("-" + e.Key);
+            online.Add(1, "Вася");
+            Assert.Throws<ArgumentException>(() => online.Add(1, "Петя"));
+            Assert.False(online.Remove(2));
+            Assert.True(online.Remove(1));
+            Assert.Equal(new[] { "+1", "-1" }, heard);
         }
 
         [Fact]
